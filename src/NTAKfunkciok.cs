@@ -1,4 +1,3 @@
-using FruitSync.Properties;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
 using System;
