@@ -476,7 +476,7 @@ namespace FruitSync
             jsonWriter.StringEscapeHandling = StringEscapeHandling.EscapeNonAscii;
             new JsonSerializer().Serialize(jsonWriter, gt1);
 
-            HttpWebRequest req = WebRequest.Create("https://api.possync.example/v30/getmaxides.php") as HttpWebRequest;
+            HttpWebRequest req = WebRequest.Create(Program.Szerver("https://api.possync.example/v30/getmaxides.php")) as HttpWebRequest;
             req.Method = "POST";
             req.CookieContainer = cookieContainer;
             req.KeepAlive = true;
@@ -810,7 +810,7 @@ namespace FruitSync
                         string version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
                         string poststring = "maxhazhozhonlapid=" + maxhazhozhonlapid + "&maxhazhozwoltid=" + maxhazhozwoltid + "&maxhazhoznetpincerid=" + maxhazhoznetpincerid + "&maxasztalrendelesid=" + maxasztalrendelesid + "&clientversion = " + clientversion + "&verzio=" + version + "&login=" + user + "&etteremid=" + etteremid + " &dbname=" + db + "&apikulcs=" + apikey + "&siker=0";
                         cookieContainer = new CookieContainer();
-                        HttpWebRequest req14 = WebRequest.Create("https://api.possync.example/v30/clientsync.php") as HttpWebRequest;
+                        HttpWebRequest req14 = WebRequest.Create(Program.Szerver("https://api.possync.example/v30/clientsync.php")) as HttpWebRequest;
                         req14.CookieContainer = cookieContainer;
                         req14.Accept = @"application/json";
                         req14.Method = "POST";
@@ -1063,7 +1063,7 @@ namespace FruitSync
                         query = "data=<BOF>007{0}<EOF>";
                         poststring = string.Format(query, serializedText1);
 
-                        HttpWebRequest req2 = WebRequest.Create("https://api.possync.example/v30/gepcheck.php") as HttpWebRequest;
+                        HttpWebRequest req2 = WebRequest.Create(Program.Szerver("https://api.possync.example/v30/gepcheck.php")) as HttpWebRequest;
                         req2.CookieContainer = cookieContainer;
                         req2.Method = "POST";
                         req2.KeepAlive = true;
@@ -1137,7 +1137,7 @@ namespace FruitSync
                             gt.Add(gt1);
                     
                         }
-                        HttpWebRequest req3 = WebRequest.Create("https://api.possync.example/v30/getmaxidexmulti.php") as HttpWebRequest;
+                        HttpWebRequest req3 = WebRequest.Create(Program.Szerver("https://api.possync.example/v30/getmaxidexmulti.php")) as HttpWebRequest;
                         req3.CookieContainer = cookieContainer;
                         req3.Method = "POST";
                         req3.KeepAlive = true;
@@ -1279,7 +1279,7 @@ namespace FruitSync
                                 sss11.Serialize(jsonWriter11, gt1);
                                 string serializedText2 = stringWriter11.ToString();
 
-                                HttpWebRequest req4 = WebRequest.Create("https://api.possync.example/v30/getmaxides.php") as HttpWebRequest;
+                                HttpWebRequest req4 = WebRequest.Create(Program.Szerver("https://api.possync.example/v30/getmaxides.php")) as HttpWebRequest;
                                 req4.CookieContainer = cookieContainer;
                                 req4.Method = "POST";
                                 req4.KeepAlive = true;
@@ -1581,7 +1581,7 @@ namespace FruitSync
 
                         poststring = "data=<BOF>002"+JsonConvert.SerializeObject(idellenor)+"<EOF>";
 
-                        HttpWebRequest req5 = WebRequest.Create("https://api.possync.example/v30/ideellenor.php") as HttpWebRequest;
+                        HttpWebRequest req5 = WebRequest.Create(Program.Szerver("https://api.possync.example/v30/ideellenor.php")) as HttpWebRequest;
                         req5.CookieContainer = cookieContainer;
                         req5.Method = "POST";
                         req5.KeepAlive = true;
@@ -1654,7 +1654,7 @@ namespace FruitSync
                         while (vanmeg == 1)
                         {
                             List<ideellenortipus20> valtozotttablak = new List<ideellenortipus20>();
-                            HttpWebRequest req6 = WebRequest.Create("https://api.possync.example/v30/szinkronle2054.php") as HttpWebRequest;
+                            HttpWebRequest req6 = WebRequest.Create(Program.Szerver("https://api.possync.example/v30/szinkronle2054.php")) as HttpWebRequest;
                             req6.Accept = "application/json";
                             req6.Method = "POST";
                             req6.CookieContainer = cookieContainer;
@@ -1894,7 +1894,7 @@ namespace FruitSync
                                     idellenor.ideellentipus = 1;
                                     idellenor.apikey = apikey;
                                     poststring = "data=<BOF>002" + JsonConvert.SerializeObject(idellenor) + "<EOF>";
-                                    HttpWebRequest req7 = WebRequest.Create("https://api.possync.example/v30/ideellenor.php") as HttpWebRequest;
+                                    HttpWebRequest req7 = WebRequest.Create(Program.Szerver("https://api.possync.example/v30/ideellenor.php")) as HttpWebRequest;
                                     req7.Method = "POST";
                                     req7.CookieContainer = cookieContainer;
                                     req7.ContentType = "application/x-www-form-urlencoded";
@@ -2237,7 +2237,7 @@ namespace FruitSync
                                 osszszinkron += sordb;
                                 poststring = Xmltostr(feldoc);
                                 if (debug == "1") serverlogg("===> szinkronfel " + kulcsnelkul(poststring, apikey));
-                                HttpWebRequest req8 = WebRequest.Create("https://api.possync.example/v30/szinkronfel2054.php") as HttpWebRequest;
+                                HttpWebRequest req8 = WebRequest.Create(Program.Szerver("https://api.possync.example/v30/szinkronfel2054.php")) as HttpWebRequest;
                                 req8.ContentType = "application/xml";
                                 req8.CookieContainer = cookieContainer;
                                 req8.Method = "POST";
@@ -2298,7 +2298,7 @@ namespace FruitSync
                                     }
                                 }
                                 poststring = "apikey=" + apikey;
-                                HttpWebRequest req9 = WebRequest.Create("https://api.possync.example/v30/maxmodos.php") as HttpWebRequest;
+                                HttpWebRequest req9 = WebRequest.Create(Program.Szerver("https://api.possync.example/v30/maxmodos.php")) as HttpWebRequest;
                                 req9.Method = "POST";
                                 req9.CookieContainer = cookieContainer;
                                 req9.ContentType = "application/x-www-form-urlencoded";
@@ -2376,7 +2376,7 @@ namespace FruitSync
                                 jsonWriter20.StringEscapeHandling = StringEscapeHandling.EscapeNonAscii;
                                 new JsonSerializer().Serialize(jsonWriter20, albancsomag);
                                 poststring = "data=" + stringWriter20.ToString();
-                                HttpWebRequest req10 = WebRequest.Create("https://api.possync.example/v30/albancheck.php") as HttpWebRequest;
+                                HttpWebRequest req10 = WebRequest.Create(Program.Szerver("https://api.possync.example/v30/albancheck.php")) as HttpWebRequest;
                                 req10.Method = "POST";
                                 req10.CookieContainer = cookieContainer;
                                 req10.KeepAlive = true;
@@ -2518,7 +2518,7 @@ namespace FruitSync
                                 jsonWriter21.StringEscapeHandling = StringEscapeHandling.EscapeNonAscii;
                                 new JsonSerializer().Serialize(jsonWriter21, npcsomag);
                                 poststring = "data=" + stringWriter21.ToString();
-                                HttpWebRequest req11 = WebRequest.Create("https://api.possync.example/v30/albanchecknp.php") as HttpWebRequest;
+                                HttpWebRequest req11 = WebRequest.Create(Program.Szerver("https://api.possync.example/v30/albanchecknp.php")) as HttpWebRequest;
                                 req11.Method = "POST";
                                 req11.KeepAlive = true;
                                 req11.CookieContainer = cookieContainer;
@@ -2581,7 +2581,7 @@ namespace FruitSync
                                 jsonWriter22.StringEscapeHandling = StringEscapeHandling.EscapeNonAscii;
                                 new JsonSerializer().Serialize(jsonWriter22, woltcsomag);
                                 poststring = "data=" + stringWriter22.ToString();
-                                HttpWebRequest req12 = WebRequest.Create("https://api.possync.example/v30/albanchecknp.php") as HttpWebRequest;
+                                HttpWebRequest req12 = WebRequest.Create(Program.Szerver("https://api.possync.example/v30/albanchecknp.php")) as HttpWebRequest;
                                 req12.Method = "POST";
                                 req12.CookieContainer = cookieContainer;
                                 req12.KeepAlive = true;
@@ -2658,7 +2658,7 @@ namespace FruitSync
                                         }
                                     }
                                     poststring = "apikey=" + apikey + "&munkanapid=" + debug_fogyaslebase_max.ToString();
-                                    HttpWebRequest req13 = WebRequest.Create("https://cloud.possync.example/raktar/fogyas3.php") as HttpWebRequest;
+                                    HttpWebRequest req13 = WebRequest.Create(Program.Szerver("https://cloud.possync.example/raktar/fogyas3.php")) as HttpWebRequest;
                                     req13.Method = "POST";
                                     req13.ContentType = "application/x-www-form-urlencoded";
                                     req13.Timeout = 25000;
@@ -2667,7 +2667,7 @@ namespace FruitSync
                                 if (elozomunkanap != -1)
                                 {
                                     poststring = "apikey=" + apikey + "&munkanapid=" + elozomunkanap.ToString();
-                                    HttpWebRequest req15 = WebRequest.Create("https://cloud.possync.example/raktar/fogyas3.php") as HttpWebRequest;
+                                    HttpWebRequest req15 = WebRequest.Create(Program.Szerver("https://cloud.possync.example/raktar/fogyas3.php")) as HttpWebRequest;
                                     req15.Method = "POST";
                                     req15.ContentType = "application/x-www-form-urlencoded";
                                     req15.Timeout = 25000;
@@ -2681,7 +2681,7 @@ namespace FruitSync
                         }
                     }
                 
-                    HttpWebRequest req = WebRequest.Create("https://api.possync.example/v30/clientsync_datum.php") as HttpWebRequest;
+                    HttpWebRequest req = WebRequest.Create(Program.Szerver("https://api.possync.example/v30/clientsync_datum.php")) as HttpWebRequest;
                     req.Method = "POST";
                     req.KeepAlive = true;
                     req.CookieContainer = cookieContainer;

@@ -95,7 +95,7 @@ namespace FruitSync
                 key.SetValue("Etterem", "");
                 key.SetValue("Apikey", "");
                 key.Close();
-                var url = "https://api.vendor.example/v20/sync.php";
+                var url = Program.Szerver("https://api.vendor.example/v20/sync.php");
                 var data = "login=" + Login + "&etteremid=" + Id.ToString() + " &dbname=" + DBname;
                 string ApiKey = "";
                 using (var wb = new WebClient())

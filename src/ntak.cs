@@ -1006,7 +1006,7 @@ namespace FruitSync
                                     System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                                     HttpWebRequest httpWebRequest = null;
 
-                                    httpWebRequest = (HttpWebRequest)WebRequest.Create("https://reporting-gateway.example/api/ntak/order");
+                                    httpWebRequest = (HttpWebRequest)WebRequest.Create(Program.Szerver("https://reporting-gateway.example/api/ntak/order"));
                                     httpWebRequest.ContentType = "application/json";
                                     httpWebRequest.Method = "POST";
                                     httpWebRequest.KeepAlive = true;
@@ -1350,7 +1350,7 @@ namespace FruitSync
                                             System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                                             HttpWebRequest httpWebRequest = null;
 
-                                            httpWebRequest = (HttpWebRequest)WebRequest.Create("https://reporting-gateway.example/api/ntak/order");
+                                            httpWebRequest = (HttpWebRequest)WebRequest.Create(Program.Szerver("https://reporting-gateway.example/api/ntak/order"));
                                             httpWebRequest.ContentType = "application/json";
                                             httpWebRequest.Method = "POST";
                                             httpWebRequest.KeepAlive = true;

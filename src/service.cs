@@ -1,4 +1,5 @@
 using MySql.Data.MySqlClient;
+using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using System;
@@ -125,6 +126,18 @@ namespace FruitSync
             {
                 return str;
             }
+        }
+        // The built-in address with its path, on the scheme, host and port of the Szerver registry value when one is set.
+        public static string Szerver(string cim)
+        {
+            string szerver = "";
+            try
+            {
+                szerver = (string)Registry.LocalMachine.OpenSubKey("Software\\FruitSync").GetValue("Szerver") ?? "";
+            }
+            catch { }
+            if (szerver == "") return cim;
+            return szerver.TrimEnd('/') + new Uri(cim).PathAndQuery;
         }
         public static void STOPP()
         {
@@ -310,8 +323,8 @@ namespace FruitSync
             {
                 if (Program.FruitSync.vanupdate == 0) return;
                 timer1.Stop();
-                string web = "https://download.vendor-updates.example/fruitsync/";
-                if (Program.FruitSync.vanupdate == 2) web = "https://download.vendor-updates.example/fruitsynctest/";
+                string web = Program.Szerver("https://download.vendor-updates.example/fruitsync/");
+                if (Program.FruitSync.vanupdate == 2) web = Program.Szerver("https://download.vendor-updates.example/fruitsynctest/");
 
                 string rootfolder = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\";
                 string updatedir = rootfolder + "update\\";

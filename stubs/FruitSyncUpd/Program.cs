@@ -1,0 +1,22 @@
+// Stand-in for the vendor's updater FruitSyncUpd.exe: FruitSync moves it out of update\ into its
+// program folder, starts it and stops; this copies the downloaded files of update\ into the program
+// folder.
+using System;
+using System.IO;
+
+namespace FruitSyncUpd
+{
+    static class Program
+    {
+        static void Main()
+        {
+            string programdir = AppDomain.CurrentDomain.BaseDirectory;
+            string updatedir = Path.Combine(programdir, "update");
+            foreach (var fajl in Directory.GetFiles(updatedir))
+            {
+                File.Copy(fajl, Path.Combine(programdir, Path.GetFileName(fajl)), true);
+                Console.WriteLine("FruitSyncUpd: copied " + Path.GetFileName(fajl));
+            }
+        }
+    }
+}
