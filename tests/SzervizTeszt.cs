@@ -19,5 +19,25 @@ namespace FruitSync.Tests
                 Assert.Equal("Stop", f.Esemenyek().Last());
             }
         }
+    
+        // Job 3: a key the server doesn't know, or none at all, is logged into errorlog and stops the service
+        // (under mono-service ServiceBase.Stop runs OnStop; the host process waits for its signal).
+        [Theory]
+        [InlineData("ismeretlenkulcs", true)]
+        [InlineData("", false)]
+        public void HibasApikulcsLealitja(string apikey, bool kerdezi)
+        {
+            using (var f = new Futtatas())
+            {
+                f.Stub();
+                f.Beallit(apikey);
+                f.Start();
+                f.VarNaplo("Stop", 60);
+                Assert.Equal(new[] { "Start 1.0.0.0", "Hibás apikulcs!", "Stop" }, f.Esemenyek().Take(3));
+                Assert.Equal(1L, f.Ertek("SELECT COUNT(*) FROM errorlog WHERE szoveg = 'Hibás apikulcs!'"));
+                Assert.Equal(kerdezi, f.StubKimenet.Contains("clientsync.php -> 0"));
+                Assert.DoesNotContain("gepcheck", f.StubKimenet);
+            }
+        }
     }
 }

@@ -17,8 +17,11 @@ namespace InstallHost
         {
             var szerelveny = Assembly.LoadFrom(args[0]);
             var telepito = (Installer)Activator.CreateInstance(szerelveny.GetType("FruitSync.ProjectInstaller"));
-            // installutil takes /name=value; Mono's InstallContext keeps the '/' in the name, so it goes here.
-            telepito.Context = new InstallContext(null, args.Skip(1).Select(a => a.TrimStart('/', '-')).ToArray());
+            // installutil's /name=value parameters, taken as they are (Mono's InstallContext keeps the '/'
+            // in the name and turns a value of 1 into "true").
+            telepito.Context = new InstallContext();
+            foreach (var a in args.Skip(1).Select(a => a.TrimStart('/', '-').Split(new[] { '=' }, 2)))
+                telepito.Context.Parameters[a[0]] = a.Length > 1 ? a[1] : "";
             var utana = typeof(Installer).GetMethod("OnAfterInstall", BindingFlags.NonPublic | BindingFlags.Instance);
             int eredmeny = 0;
             foreach (Installer gyerek in telepito.Installers)
