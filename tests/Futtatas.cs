@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using MySql.Data.MySqlClient;
 using Xunit;
@@ -180,6 +181,21 @@ namespace FruitSync.Tests
             }
             return lista.OrderBy(kv => kv.Key).Select(kv => kv.Value).ToList();
         }
+
+        // The stub with one site of key K: its stored rows ({"table": [{id column first, ..}]}) and server-side changes.
+        public void StubSite(string apikey, int gepszam = 1, object sorok = null, object valtozasok = null, string frissitesdir = null)
+        {
+            Stub(Newtonsoft.Json.JsonConvert.SerializeObject(new { sites = new[] { new { apikey, login = "teszt", etteremid = 5, dbname = DbName, gepszam, sorok = sorok ?? new { }, valtozasok = valtozasok ?? new object[0] } } }), frissitesdir);
+        }
+
+        // Starts the service and waits for the given number of finished syncs.
+        public void Szinkron(int hanyadik = 1)
+        {
+            if (!Fut) Start();
+            Var(() => Esemenyek().Count(e => e == "Szinkron Sikeres!") >= hanyadik, 120, "sync " + hanyadik + " did not finish");
+        }
+
+        public int Hivasok(string ut) => Regex.Matches(StubKimenet, "^" + Regex.Escape(ut) + " ->", RegexOptions.Multiline).Count;
 
         public bool Naplozta(string szoveg) => Esemenyek().Any(e => e.Contains(szoveg));
 
