@@ -2630,7 +2630,7 @@ namespace FruitSync
                                 long elozomunkanap = -1;
                                 if (debug_fogyaslebase_min != -1)
                                 {
-                                    query = "SELECT munkanapid FROM munkanap WHERE nyitas_ido < (SELECT nyitas_ido - INTERVAL 5 second FROM munkanap where munkanap_id = @munkanap_id) AND tipus = 1 ORDER BY nyitas_ido DESC LIMIT 1";
+                                    query = "SELECT munkanapid FROM munkanap WHERE nyitas_ido < (SELECT nyitas_ido - INTERVAL 5 second FROM munkanap where munkanapid = @munkanap_id) AND tipus = 1 ORDER BY nyitas_ido DESC LIMIT 1";
                                     using (MySqlCommand myCommand82 = new MySqlCommand(query, con))
                                     {
                                         myCommand82.Parameters.AddWithValue("@munkanap_id", debug_fogyaslebase_min);
@@ -2645,7 +2645,7 @@ namespace FruitSync
                                 }
                                 else if (debug_fogyaslebase_max != -1)
                                 {
-                                    query = "SELECT munkanapid FROM munkanap WHERE nyitas_ido < (SELECT nyitas_ido - INTERVAL 5 second FROM munkanap where munkanap_id = @munkanap_id) AND tipus = 1 ORDER BY nyitas_ido DESC LIMIT 1";
+                                    query = "SELECT munkanapid FROM munkanap WHERE nyitas_ido < (SELECT nyitas_ido - INTERVAL 5 second FROM munkanap where munkanapid = @munkanap_id) AND tipus = 1 ORDER BY nyitas_ido DESC LIMIT 1";
                                     using (MySqlCommand myCommand83 = new MySqlCommand(query, con))
                                     {
                                         myCommand83.Parameters.AddWithValue("@munkanap_id", debug_fogyaslebase_max);
