@@ -581,12 +581,10 @@ namespace FruitSync
                                                 rend.mennyiseg = ntt[bbb].mennyiseg * alapar;
                                             rend.tetelszam = 1;
                                            
-                                            // A menu with no child rows is sent as one line. Its
-                                            // price is alapar times rendelestetelossz, and
-                                            // rendelestetelossz already contains the count.
-                                            // Example: count 2 at 1 500 gives rendelestetelossz 3
-                                            // 000 and a price of 6 000.
-                                            rend.bruttoEgysegar = Math.Round(alapar * rendelestetelossz, 0, MidpointRounding.AwayFromZero); // BUG 2024.11.29
+                                            // A menu with no child rows is sent as one line priced
+                                            // rendelestetelossz, which already contains the count.
+                                            // Example: count 2 at 1 500 gives 3 000.
+                                            rend.bruttoEgysegar = Math.Round(rendelestetelossz, 0, MidpointRounding.AwayFromZero);
                                             NTAKfineltersum += rend.bruttoEgysegar; // 20250221 Kiszámoljuk, de NE küldjük
                                             NTAKszamla.order.rendelesTetelek.Add(rend);
                                         }
@@ -618,8 +616,7 @@ namespace FruitSync
                                                         // add up exactly to rendelestetelossz. Example:
                                                         // total 3 000, children priced 600, 300, 100 (osszar
                                                         // 1 000): 1 800, 900, then 300 as the remainder.
-                                                        // This holds when alapar is 1.
-                                                        rend.bruttoEgysegar = Math.Round(alapar * ntt[sss].termek_ar * rendelestetelossz / osszar, 0, MidpointRounding.AwayFromZero);
+                                                        rend.bruttoEgysegar = Math.Round(ntt[sss].termek_ar * rendelestetelossz / osszar, 0, MidpointRounding.AwayFromZero);
                                                         osszesbontott += rend.bruttoEgysegar;
                                                     }
                                                     else
