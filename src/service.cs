@@ -276,7 +276,7 @@ namespace FruitSync
                     {
                         checksumtype temp = new checksumtype();
                         temp.directory = "";
-                        temp.filename = files[j].Replace(rootfolder, "").Replace("\\", "");
+                        temp.filename = System.IO.Path.GetFileName(files[j]);
                         temp.checksum = CalculateChecksum(files[j]);
                         checksum.Add(temp);
                     }

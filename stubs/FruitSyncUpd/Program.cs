@@ -10,7 +10,8 @@ namespace FruitSyncUpd
     {
         static void Main()
         {
-            string programdir = AppDomain.CurrentDomain.BaseDirectory;
+            // FruitSync starts it by a path with backslashes, which Mono's BaseDirectory doesn't split.
+            string programdir = Path.GetDirectoryName(typeof(Program).Assembly.Location.Replace('\\', '/'));
             string updatedir = Path.Combine(programdir, "update");
             foreach (var fajl in Directory.GetFiles(updatedir))
             {
