@@ -85,6 +85,7 @@ namespace FruitSync.Tests
                 Szamla(16, 1000, new[] { T(1, 1, 900) }, new[] { F(0, 1000) });
                 Szamla(17, 1000, new[] { T(1, 1, 1000) }, new[] { F(0, 1000) }, helyszin: 16);
                 Szamla(18, 1000, new[] { T(7, 1, 1000) }, new[] { F(0, 1000) }, extra: ", jegyszamla = 1");
+                Szamla(19, 1000, new[] { T(1, 1, 1001) }, new[] { F(0, 1000) }, extra: ", ntakproba = 2");
                 f.Sql(sql.ToString());
                 f.StubSite(Kulcs);
                 f.Beallit(Kulcs);
@@ -100,7 +101,7 @@ namespace FruitSync.Tests
                 Assert.Equal("0", nktakrsz[5]);
                 Assert.Equal(p + "6", nktakrsz[7]);
                 Assert.Equal("2", nktakrsz[18]);
-                foreach (int n in new[] { 6, 8, 9, 10, 11, 12, 13, 14, 17 }) Assert.Equal(p + n, nktakrsz[n]);
+                foreach (int n in new[] { 6, 8, 9, 10, 11, 12, 13, 14, 17, 19 }) Assert.Equal(p + n, nktakrsz[n]);
 
                 var elfogadott = Elfogadott(f);
                 var rend = elfogadott.ToDictionary(e => e.Item1 + " " + e.Item2, e => e.Item3);
@@ -119,6 +120,8 @@ namespace FruitSync.Tests
                 Assert.Equal("KESZPENZEUR:2000 KEREKITES:-10 = 1990", Fizetesek(rend[p + "13 NORMAL"]));
                 Assert.Equal("KESZPENZHUF:1000 KEREKITES:2 = 1002", Fizetesek(rend[p + "14 NORMAL"]));
                 Assert.Equal(777, (int)rend[p + "17 NORMAL"]["providerID"]);
+                // A retry closes a one-forint gap between the items and the total.
+                Assert.Equal("KESZPENZHUF:1001 = 1001", Fizetesek(rend[p + "19 NORMAL"]));
 
                 var hibas = f.Lekerdez("SELECT szamlakid, nktakrsz, ntakhiba, ntakproba FROM rendeles_szamlak WHERE szamlakid IN (15, 16) ORDER BY szamlakid");
                 Assert.Equal(new object[] { 15L, DBNull.Value, "Hiányzó ntak kategoria  Nincs adag", DBNull.Value }, hibas[0]);
