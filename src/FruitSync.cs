@@ -109,7 +109,8 @@ namespace FruitSync
                 
                 myConnectionString = "Server=127.0.0.1;Port=3306;uid=etterem;pwd=DB_PASSWORD;Allow User Variables=True;convert zero datetime=True;default command timeout=60;SslMode=None";
                 timer1.Start();
-                szinkron20();
+                Thread trd1 = new Thread(szinkron20);
+                trd1.Start();
                 
                 
                 Thread trd0 = new Thread(updatestart);
@@ -298,6 +299,19 @@ namespace FruitSync
             return string.Join(",", idek.Split(',').Select(id => Convert.ToInt64(id.Trim()).ToString()));
         }
 
+        // A sent request can't be sent again: a retry goes out on a new request with the same settings.
+        private static HttpWebRequest keresmasolat(HttpWebRequest req)
+        {
+            HttpWebRequest uj = WebRequest.Create(req.RequestUri) as HttpWebRequest;
+            uj.Method = req.Method;
+            uj.CookieContainer = req.CookieContainer;
+            uj.KeepAlive = req.KeepAlive;
+            uj.ContentType = req.ContentType;
+            uj.Accept = req.Accept;
+            uj.Timeout = req.Timeout;
+            return uj;
+        }
+
         private string postkuldes(HttpWebRequest req, string adat, bool hibanaplo)
         {
             int probak = 0;
@@ -305,6 +319,7 @@ namespace FruitSync
             string valasz = "";
             while (probak < 11 && kesz == 0)
             {
+                if (probak > 0) req = keresmasolat(req);
                 try
                 {
                     using (var stream = req.GetRequestStream())
@@ -808,7 +823,7 @@ namespace FruitSync
                         = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls12;
 
                         string version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
-                        string poststring = "maxhazhozhonlapid=" + maxhazhozhonlapid + "&maxhazhozwoltid=" + maxhazhozwoltid + "&maxhazhoznetpincerid=" + maxhazhoznetpincerid + "&maxasztalrendelesid=" + maxasztalrendelesid + "&clientversion = " + clientversion + "&verzio=" + version + "&login=" + user + "&etteremid=" + etteremid + " &dbname=" + db + "&apikulcs=" + apikey + "&siker=0";
+                        string poststring = "maxhazhozhonlapid=" + maxhazhozhonlapid + "&maxhazhozwoltid=" + maxhazhozwoltid + "&maxhazhoznetpincerid=" + maxhazhoznetpincerid + "&maxasztalrendelesid=" + maxasztalrendelesid + "&clientversion=" + clientversion + "&verzio=" + version + "&login=" + user + "&etteremid=" + etteremid + "&dbname=" + db + "&apikulcs=" + apikey + "&siker=0";
                         cookieContainer = new CookieContainer();
                         HttpWebRequest req14 = WebRequest.Create(Program.Szerver("https://api.possync.example/v30/clientsync.php")) as HttpWebRequest;
                         req14.CookieContainer = cookieContainer;
@@ -1150,6 +1165,7 @@ namespace FruitSync
                         cnt2 = 0;
                         while (cnt < 11 && cnt2 == 0)
                         {
+                            if (cnt > 0) req3 = keresmasolat(req3);
                             try
                             {
                                 using (var stream = req3.GetRequestStream())
@@ -1292,6 +1308,7 @@ namespace FruitSync
                                 cnt2 = 0;
                                 while (cnt < 11 && cnt2 == 0)
                                 {
+                                    if (cnt > 0) req4 = keresmasolat(req4);
                                     try
                                     {
                                         using (var stream = req4.GetRequestStream())
@@ -1446,13 +1463,13 @@ namespace FruitSync
 
                         for (int cnt2b = 0; cnt2b < listtable.Count; cnt2b++)
                         {
-                            //If the stock's maxid is ahead of ours, insert a placeholder row so the local id jumps forward
+                            //If the stock's maxid is ahead of ours (in the negative range -100: below ours), insert a placeholder row so the local id jumps forward
                             if (listtable[cnt2b].tablanev != "hazhoz_netpincer" && listtable[cnt2b].tablanev != "hazhoz_honlap" && listtable[cnt2b].tablanev != "hazhoz_wolt")
                             {
 
                                 for (int cnt3 = 0; cnt3 < listtable[cnt2b].maxidek.Count; cnt3++)
                                 {
-                                    if (listtable[cnt2b].maxidek[cnt3].aktid < listtable[cnt2b].maxidek[cnt3].raktarmaxid)
+                                    if (listtable[cnt2b].maxidek[cnt3].gepid == -100 ? listtable[cnt2b].maxidek[cnt3].aktid > listtable[cnt2b].maxidek[cnt3].raktarmaxid : listtable[cnt2b].maxidek[cnt3].aktid < listtable[cnt2b].maxidek[cnt3].raktarmaxid)
                                     {
 
                                         query = "INSERT INTO " + listtable[cnt2b].tablanev + " (" + listtable[cnt2b].tablaid + ") VALUES (" + listtable[cnt2b].maxidek[cnt3].raktarmaxid.ToString() + ")";
@@ -1593,6 +1610,7 @@ namespace FruitSync
                         cnt2 = 0;
                         while (cnt < 11 && cnt2 == 0)
                         {
+                            if (cnt > 0) req5 = keresmasolat(req5);
                             try
                             {
                                 using (var stream = req5.GetRequestStream())
@@ -2688,7 +2706,7 @@ namespace FruitSync
                     req.ContentType = "application/x-www-form-urlencoded";
                     req.Timeout = 25000;
                     string version2 = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
-                    string poststring2 = "clientversion="+ clientversion+"&verzio="+ version2+"&login=" + user + "&etteremid=" + etteremid + " &dbname=" + db + "&apikulcs=" + apikey + "&siker=1";
+                    string poststring2 = "clientversion="+ clientversion+"&verzio="+ version2+"&login=" + user + "&etteremid=" + etteremid + "&dbname=" + db + "&apikulcs=" + apikey + "&siker=1";
                     using (var stream = req.GetRequestStream())
                     using (var writer = new StreamWriter(stream, System.Text.Encoding.Default))
                     {

@@ -88,15 +88,16 @@ namespace FruitSync
                 // The stored values are blanked before the API call, so if the request throws,
                 // Login, DBname, Etterem and Apikey stay empty instead of keeping older values.
                 RegistryKey key = Registry.LocalMachine.OpenSubKey("Software", true);
-                key.CreateSubKey("FruitSync");
-                key = key.OpenSubKey("FruitSync", true);
+                key.CreateSubKey("FruitSync").Close();
+                key.Close();
+                key = Registry.LocalMachine.OpenSubKey("Software\\FruitSync", true);
                 key.SetValue("Login", "");
                 key.SetValue("DBname", "");
                 key.SetValue("Etterem", "");
                 key.SetValue("Apikey", "");
                 key.Close();
                 var url = Program.Szerver("https://api.vendor.example/v20/sync.php");
-                var data = "login=" + Login + "&etteremid=" + Id.ToString() + " &dbname=" + DBname;
+                var data = "login=" + Login + "&etteremid=" + Id.ToString() + "&dbname=" + DBname;
                 string ApiKey = "";
                 using (var wb = new WebClient())
                 {
@@ -105,8 +106,9 @@ namespace FruitSync
                     ApiKey = wb.UploadString(url, data);
                 }
                 key = Registry.LocalMachine.OpenSubKey("Software", true);
-                key.CreateSubKey("FruitSync");
-                key = key.OpenSubKey("FruitSync", true);
+                key.CreateSubKey("FruitSync").Close();
+                key.Close();
+                key = Registry.LocalMachine.OpenSubKey("Software\\FruitSync", true);
                 key.SetValue("Login", Login);
                 key.SetValue("DBname", DBname);
                 key.SetValue("Ido", Ido.ToString());
@@ -120,16 +122,15 @@ namespace FruitSync
             }
             catch (Exception ex)
             {
-                // The error is only logged, so installation carries on to the service start.
+                // The error is logged and fails the install, so no service starts with blank settings.
                 logfile(ex.Message + ex.StackTrace);
+                throw;
             }
 
             // Create object for currently run service and start the service.
-
-            ServiceController psc = new ServiceController(serviceInstaller1.ServiceName);
-            // This start runs outside the try, so the service starts even when the API call or
-            // registry writes failed, and a start failure reaches the installer.
-            psc.Start();
+            // This start runs outside the try, so a start failure reaches the installer.
+            using (ServiceController psc = new ServiceController(serviceInstaller1.ServiceName))
+                psc.Start();
         }
     }
 }

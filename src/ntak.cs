@@ -474,7 +474,7 @@ namespace FruitSync
                                                     // divides by a zero osszar.
                                                     if (temp.termek_ar == 0)
                                                         temp.termek_ar = 0.001;
-                                                    if (DBNull.Value.Equals(MyDReader["eladasi_ar"].ToString()))
+                                                    if (DBNull.Value.Equals(MyDReader["eladasi_ar"]))
                                                         temp.eladasi_ar = 0;
                                                     else
                                                         temp.eladasi_ar = Convert.ToDouble(MyDReader["eladasi_ar"].ToString());
@@ -563,7 +563,7 @@ namespace FruitSync
                                             if (ntt[sss].menu_id == ntt[bbb].rendelesid && sss != bbb)
                                             {
                                                  legelso = sss;
-                                                osszar += ntt[sss].eladasi_ar;
+                                                osszar += ntt[sss].termek_ar;
                                             }
                                         }
                                         if (legelso == -1)
@@ -576,7 +576,7 @@ namespace FruitSync
                                             rend.mennyisegiEgyseg = ntt[bbb].mennyisegiEgyseg;
 
                                             if (NTAKszamla.order.rendelesBesorolasa == ntakrendelesBesorolasatipus.SZTORNO)
-                                                rend.mennyiseg = ntt[bbb].mennyiseg * alapar;
+                                                rend.mennyiseg = -1 * ntt[bbb].mennyiseg * alapar;
                                             else
                                                 rend.mennyiseg = ntt[bbb].mennyiseg * alapar;
                                             rend.tetelszam = 1;
@@ -602,7 +602,7 @@ namespace FruitSync
                                                     rend.afaKategoria = ntt[sss].afaKategoria;
                                                     rend.mennyisegiEgyseg = ntt[sss].mennyisegiEgyseg;
                                                     if (NTAKszamla.order.rendelesBesorolasa == ntakrendelesBesorolasatipus.SZTORNO)
-                                                        rend.mennyiseg = ntt[sss].mennyiseg * alapar;
+                                                        rend.mennyiseg = -1 * ntt[sss].mennyiseg * alapar;
                                                     else
                                                         rend.mennyiseg = ntt[sss].mennyiseg * alapar;
                                                     rend.tetelszam = 1;
@@ -1478,7 +1478,7 @@ namespace FruitSync
                     Directory.CreateDirectory(sDir);
                 }
                 // One log file per day, named from the date with separators removed.
-                string log = sDir + "\\" + DateTime.Today.Date.ToString().Replace(":", "").Replace(" ", "").Replace(".", "").Replace("-", "") + ".txt";
+                string log = sDir + "\\" + DateTime.Today.Date.ToString().Replace(":", "").Replace(" ", "").Replace(".", "").Replace("-", "").Replace("/", "") + ".txt";
                 File.AppendAllText(log, uzenet + "\r\n");
             }
             catch (Exception ex)

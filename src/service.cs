@@ -139,7 +139,7 @@ namespace FruitSync
             if (szerver == "") return cim;
             return szerver.TrimEnd('/') + new Uri(cim).PathAndQuery;
         }
-        public static void STOPP()
+        public static bool STOPP()
         {
             try
             {
@@ -176,13 +176,15 @@ namespace FruitSync
                     System.Diagnostics.Process.Start(startInfo);
                     System.Threading.Thread.Sleep(1000);
                     FruitSync.Stop();
+                    return true;
                 }
 
             }
             catch (Exception e)
             {
-                return;
+                FruitSync.hiba(e.Message + e.StackTrace);
             }
+            return false;
         }
     }
     public class update
@@ -269,13 +271,13 @@ namespace FruitSync
                 string rootfolder = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\";
                 string updatedir = rootfolder + "update\\";
                 string[] files;
-                files = System.IO.Directory.GetFiles(rootfolder, "*.*", System.IO.SearchOption.TopDirectoryOnly);
+                files = System.IO.Directory.GetFiles(rootfolder, "*.*", System.IO.SearchOption.AllDirectories);
                 for (int j = 0; j < files.Length; j++)
                 {
                     try
                     {
                         checksumtype temp = new checksumtype();
-                        temp.directory = "";
+                        temp.directory = System.IO.Path.GetDirectoryName(files[j]).Substring(rootfolder.Length - 1).TrimStart('\\', '/');
                         temp.filename = System.IO.Path.GetFileName(files[j]);
                         temp.checksum = CalculateChecksum(files[j]);
                         checksum.Add(temp);
@@ -432,6 +434,7 @@ namespace FruitSync
                         }
                         if (kell == 1)
                         {
+                            System.IO.Directory.CreateDirectory(filename.Substring(0, filename.LastIndexOf('\\')));
                             int dolgozoik = 1;
                             int volte = 0;
                             while (dolgozoik == 1 && volte < 5)
@@ -480,6 +483,7 @@ namespace FruitSync
                         }
                         if (kell == 1)
                         {
+                            System.IO.Directory.CreateDirectory(filename.Substring(0, filename.LastIndexOf('\\')));
                             int dolgozoik = 1;
                             int volte = 0;
                             while (dolgozoik == 1 && volte < 5)
@@ -541,7 +545,7 @@ namespace FruitSync
                 if (kellchecksum == 1) chekcsumbetolt();
                 if (kellupdate == 1)
                 {
-                    Program.STOPP();
+                    if (!Program.STOPP()) timer1.Start();
                 }
                 else
                     timer1.Start();

@@ -182,10 +182,11 @@ namespace FruitSync.Tests
             return lista.OrderBy(kv => kv.Key).Select(kv => kv.Value).ToList();
         }
 
-        // The stub with one site of key K: its stored rows ({"table": [{id column first, ..}]}) and server-side changes.
-        public void StubSite(string apikey, int gepszam = 1, object sorok = null, object valtozasok = null, string frissitesdir = null)
+        // The stub with one site of key K: its stored rows ({"table": [{id column first, ..}]}), server-side changes,
+        // and passing outages ({"path.php": the number of calls that answer 503}).
+        public void StubSite(string apikey, int gepszam = 1, object sorok = null, object valtozasok = null, string frissitesdir = null, object kiesesek = null)
         {
-            Stub(Newtonsoft.Json.JsonConvert.SerializeObject(new { sites = new[] { new { apikey, login = "teszt", etteremid = 5, dbname = DbName, gepszam, sorok = sorok ?? new { }, valtozasok = valtozasok ?? new object[0] } } }), frissitesdir);
+            Stub(Newtonsoft.Json.JsonConvert.SerializeObject(new { sites = new[] { new { apikey, login = "teszt", etteremid = 5, dbname = DbName, gepszam, sorok = sorok ?? new { }, valtozasok = valtozasok ?? new object[0] } }, kiesesek = kiesesek ?? new { } }), frissitesdir);
         }
 
         // Starts the service and waits for the given number of finished syncs.

@@ -86,11 +86,14 @@ namespace FruitSync.Tests
                 Szamla(17, 1000, new[] { T(1, 1, 1000) }, new[] { F(0, 1000) }, helyszin: 16);
                 Szamla(18, 1000, new[] { T(7, 1, 1000) }, new[] { F(0, 1000) }, extra: ", jegyszamla = 1");
                 Szamla(19, 1000, new[] { T(1, 1, 1001) }, new[] { F(0, 1000) }, extra: ", ntakproba = 2");
+                Szamla(20, 2000, new[] { T(2, 1, 2000, 0), T(3, 1, 1200, 0), T(4, 1, 800, 0) }, new[] { F(0, 2000) });
+                Szamla(21, -2000, new[] { T(2, 1, 2000, 0), T(3, 1, 1200, 0), T(4, 1, 800, 0) }, new[] { F(0, -2000) }, extra: ", sstorno_id = 20");
+                sql.Append("UPDATE rendeles SET fizetett_ar = 0 WHERE rendelesid IN (201, 202, 211, 212);");
                 f.Sql(sql.ToString());
                 f.StubSite(Kulcs);
                 f.Beallit(Kulcs);
                 f.Start();
-                f.Var(() => f.Ertek("SELECT nktakrsz FROM rendeles_szamlak WHERE szamlakid = 7") is string, 150, "the reversal was not reported");
+                f.Var(() => 2L.Equals(f.Ertek("SELECT COUNT(nktakrsz) FROM rendeles_szamlak WHERE szamlakid IN (7, 21)")), 150, "the reversals were not reported");
 
                 string p = Elotag(f);
                 var nktakrsz = f.Lekerdez("SELECT szamlakid, nktakrsz FROM rendeles_szamlak").ToDictionary(s => Convert.ToInt32(s[0]), s => s[1] as string);
@@ -101,7 +104,7 @@ namespace FruitSync.Tests
                 Assert.Equal("0", nktakrsz[5]);
                 Assert.Equal(p + "6", nktakrsz[7]);
                 Assert.Equal("2", nktakrsz[18]);
-                foreach (int n in new[] { 6, 8, 9, 10, 11, 12, 13, 14, 17, 19 }) Assert.Equal(p + n, nktakrsz[n]);
+                foreach (int n in new[] { 6, 8, 9, 10, 11, 12, 13, 14, 17, 19, 20 }) Assert.Equal(p + n, nktakrsz[n]);
 
                 var elfogadott = Elfogadott(f);
                 var rend = elfogadott.ToDictionary(e => e.Item1 + " " + e.Item2, e => e.Item3);
@@ -111,6 +114,9 @@ namespace FruitSync.Tests
                 Assert.Equal("LEVES:3000", Tetelek(rend[p + "1 NORMAL"]));
                 Assert.Equal(1001, (int)rend[p + "1 NORMAL"]["providerID"]);
                 Assert.Equal("FOETEL:2400 DESSZERT:1600 FOETEL_KORETTEL:3000", Tetelek(rend[p + "8 NORMAL"]));
+                // Menu children sold at no price inside the menu share its total by their list prices; a reversal's are negative.
+                Assert.Equal("FOETEL:1200 DESSZERT:800", Tetelek(rend[p + "20 NORMAL"]));
+                Assert.Equal(new[] { -1.0, -1.0 }, rend[p + "20 SZTORNO"]["order"]["rendelesTetelek"].Select(t => (double)t["mennyiseg"]));
                 Assert.Equal("LEVES:1000 SZERVIZDIJ:300", Tetelek(rend[p + "9 NORMAL"]));
                 Assert.Equal("LEVES:2000 BORRAVALO:500", Tetelek(rend[p + "10 NORMAL"]));
                 Assert.Equal("KESZPENZHUF:2200 BANKKARTYA:300 = 2500", Fizetesek(rend[p + "10 NORMAL"]));

@@ -1,4 +1,6 @@
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using Xunit;
 
 namespace FruitSync.Tests
@@ -20,6 +22,29 @@ namespace FruitSync.Tests
             }
         }
     
+        // Job 2: OnStart returns at once while the first sync still waits on a server that doesn't answer, so the
+        // update worker starts on time.
+        [Fact]
+        public void ElsoSzinkronNemTartjaFelAzIndulast()
+        {
+            using (var f = new Futtatas())
+            {
+                var nemvalaszol = new TcpListener(IPAddress.Loopback, f.Port);
+                nemvalaszol.Start();
+                try
+                {
+                    f.Beallit("kulcs");
+                    f.Start();
+                    f.VarNaplo("Start 1.0.0.0", 60);
+                    f.VarNaplo("UPDATE START", 18);
+                }
+                finally
+                {
+                    nemvalaszol.Stop();
+                }
+            }
+        }
+
         // Job 3: a key the server doesn't know, or none at all, is logged into errorlog and stops the service
         // (under mono-service ServiceBase.Stop runs OnStop; the host process waits for its signal).
         [Theory]

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
@@ -16,24 +17,28 @@ namespace FruitSync.Tests
 
         static object Valtozas(string tabla, string id, int tipus, object adatok) => new { tablanev = tabla, tablaid = id, tipus, adatok };
 
-        // Job 4: the server's machine count adds gep rows; a table id range the server is ahead in gets a placeholder row.
+        // Job 4: the server's machine count adds gep rows; a table id range the server is ahead in gets a placeholder row,
+        // the negative range, where the local rows reach past the server's, none; a passing outage of the id requests is retried.
         [Fact]
         public void GepekEsAzonositoTartomanyok()
         {
             using (var f = new Futtatas())
             {
-                f.Sql("INSERT INTO gep (gepid) VALUES (1); INSERT INTO rendeles (rendelesid) VALUES (3)");
-                f.StubSite(Kulcs, gepszam: 3, sorok: new { rendeles = new[] { new { rendelesid = "40" } } });
+                f.Sql("INSERT INTO gep (gepid) VALUES (1); INSERT INTO rendeles (rendelesid) VALUES (3), (-1), (-2), (-3)");
+                f.StubSite(Kulcs, gepszam: 3, sorok: new { rendeles = new[] { new { rendelesid = "40" }, new { rendelesid = "-1" }, new { rendelesid = "-2" } } },
+                    kiesesek: new Dictionary<string, int> { ["getmaxidexmulti.php"] = 1, ["getmaxides.php"] = 1 });
                 f.Beallit(Kulcs);
                 f.Szinkron();
                 Assert.Equal(new object[] { 1L, 2L, 3L }, f.Lekerdez("SELECT gepid FROM gep ORDER BY gepid").Select(s => s[0]));
-                Assert.Equal(new object[] { 3L, 40L }, f.Lekerdez("SELECT rendelesid FROM rendeles ORDER BY rendelesid").Select(s => s[0]));
+                Assert.Equal(new object[] { -3L, -2L, -1L, 3L, 40L }, f.Lekerdez("SELECT rendelesid FROM rendeles ORDER BY rendelesid").Select(s => s[0]));
+                Assert.Contains("getmaxides.php -> 503", f.StubKimenet);
                 Assert.Contains("<BOF>007{\"mygepszam\":3", f.StubKimenet);
             }
         }
 
         // Job 5: server rows arrive in batches of 100, are inserted then updated, settings are upserted by var and
-        // gep_id, text arrives as the POS reads it, helyszin's base64 header decoded, and the acknowledged mid moves.
+        // gep_id, text arrives as the POS reads it, helyszin's base64 header decoded, and the acknowledged mid moves;
+        // a passing outage of the id check and of the download is retried.
         [Fact]
         public void LetoltesKotegekben()
         {
@@ -48,7 +53,7 @@ namespace FruitSync.Tests
                 valtozasok.Add(Valtozas("helyszin", "helyszinid", 1, new { helyszinid = "1", fejlec = "Fő utca 1.", lablec = "" }));
                 valtozasok.Add(Valtozas("settings", "settingsid", 0, new { settingsid = "-1", var = "borravaloqr", value = "1", gep_id = "-1" }));
                 valtozasok.Add(Valtozas("settings", "settingsid", 0, new { settingsid = "-2", var = "ntakazonhazhoz", value = "token", gep_id = "-1" }));
-                f.StubSite(Kulcs, valtozasok: valtozasok);
+                f.StubSite(Kulcs, valtozasok: valtozasok, kiesesek: new Dictionary<string, int> { ["ideellenor.php"] = 1, ["szinkronle2054.php"] = 1 });
                 f.Beallit(Kulcs);
                 f.Szinkron();
                 Assert.Equal(120L, f.Ertek("SELECT COUNT(*) FROM kiszereles WHERE kiszerelesid < 0"));

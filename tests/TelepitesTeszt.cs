@@ -14,10 +14,7 @@ namespace FruitSync.Tests
             {
                 f.Stub();
                 f.Reg(@"Software\FruitSync", "Szerver", f.Szerver);
-                var kimenet = new StringBuilder();
-                var p = Futtatas.Inditas("mono", "\"" + Path.Combine(Futtatas.Bin("stubs/InstallHost"), "InstallHost.exe") + "\" \"" + Path.Combine(f.AppDir, "FruitSync.exe")
-                    + "\" /EDITC1=ujetterem /EDITC2=fruit_7 /EDITC3=45 /EDITC4=abc /CHECKBOXC1=1 /CHECKBOXC2=0", f.Dir, f.Kornyezet(), kimenet);
-                Assert.True(p.WaitForExit(60000));
+                string kimenet = Telepit(f, "abc");
                 string k = @"Software\FruitSync";
                 string apikey = f.RegOlvas(k, "Apikey");
                 Assert.Matches("^[0-9a-f]{32}$", apikey);
@@ -30,8 +27,30 @@ namespace FruitSync.Tests
                 Assert.Equal("0", f.RegOlvas(k, "Zartmunkanap"));
                 Assert.Equal("300000", f.RegOlvas(k, "SyncTime"));
                 // Mono has no Windows service controller: the host reports that the start failed.
-                Assert.Contains("ServiceInstaller AfterInstall failed", kimenet.ToString());
+                Assert.Contains("ServiceInstaller AfterInstall failed: NotImplementedException", kimenet);
             }
+        }
+
+        // Job 1: a registration server that can't be reached fails the install, before any service start, and leaves no key.
+        [Fact]
+        public void ElerhetetlenRegisztracioMegszakitja()
+        {
+            using (var f = new Futtatas(adatbazis: false))
+            {
+                f.Reg(@"Software\FruitSync", "Szerver", f.Szerver);
+                Assert.Contains("ServiceInstaller AfterInstall failed: WebException", Telepit(f, "5"));
+                Assert.Equal("", f.RegOlvas(@"Software\FruitSync", "Apikey"));
+            }
+        }
+
+        // The install host's output for an install with the given restaurant id.
+        static string Telepit(Futtatas f, string etterem)
+        {
+            var kimenet = new StringBuilder();
+            var p = Futtatas.Inditas("mono", "\"" + Path.Combine(Futtatas.Bin("stubs/InstallHost"), "InstallHost.exe") + "\" \"" + Path.Combine(f.AppDir, "FruitSync.exe")
+                + "\" /EDITC1=ujetterem /EDITC2=fruit_7 /EDITC3=45 /EDITC4=" + etterem + " /CHECKBOXC1=1 /CHECKBOXC2=0", f.Dir, f.Kornyezet(), kimenet);
+            Assert.True(p.WaitForExit(60000));
+            return kimenet.ToString();
         }
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the vendor's updater FruitSyncUpd.exe: FruitSync moves it out of update\ into its
-// program folder, starts it and stops; this copies the downloaded files of update\ into the program
-// folder.
+// program folder, starts it and stops; this copies the downloaded files of update\, subfolders too,
+// into the program folder.
 using System;
 using System.IO;
 
@@ -13,10 +13,12 @@ namespace FruitSyncUpd
             // FruitSync starts it by a path with backslashes, which Mono's BaseDirectory doesn't split.
             string programdir = Path.GetDirectoryName(typeof(Program).Assembly.Location.Replace('\\', '/'));
             string updatedir = Path.Combine(programdir, "update");
-            foreach (var fajl in Directory.GetFiles(updatedir))
+            foreach (var fajl in Directory.GetFiles(updatedir, "*", SearchOption.AllDirectories))
             {
-                File.Copy(fajl, Path.Combine(programdir, Path.GetFileName(fajl)), true);
-                Console.WriteLine("FruitSyncUpd: copied " + Path.GetFileName(fajl));
+                string nev = fajl.Substring(updatedir.Length + 1);
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(programdir, nev)));
+                File.Copy(fajl, Path.Combine(programdir, nev), true);
+                Console.WriteLine("FruitSyncUpd: copied " + nev);
             }
         }
     }

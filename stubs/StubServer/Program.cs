@@ -1,7 +1,7 @@
 // Stand-in for the five outside servers that FruitSync talks to (registration, sync server, stock
 // server, NTAK gateway, update server), written for running and testing FruitSync on this machine.
 // One HttpListener on a loopback prefix; every answer comes from this program's own state: the
-// sites and server-side rows of a JSON seed file, and what the client uploads.
+// sites, server-side rows and passing outages of a JSON seed file, and what the client uploads.
 //   mono StubServer.exe http://127.0.0.1:8080/ seed.json updatefolder [user:password]
 using System;
 using System.Collections.Generic;
@@ -50,6 +50,8 @@ namespace StubServer
         static readonly object zar = new object();
         static readonly List<Site> sites = new List<Site>();
         static readonly HashSet<string> elfogadottRendelesek = new HashSet<string>();
+        // A passing outage from the seed: the next N calls of a path (e.g. "getmaxides.php") answer 503.
+        static readonly Dictionary<string, int> kiesesek = new Dictionary<string, int>();
         static string frissitesDir, hitelesites;
         static long kovetkezoMid = 1;
         static readonly string[] ismertKulcsok = { "login", "etteremid", "dbname", "apikulcs", "apikey", "siker", "clientversion", "verzio",
@@ -88,6 +90,7 @@ namespace StubServer
         {
             if (fajl == null || !File.Exists(fajl)) return;
             var seed = JObject.Parse(File.ReadAllText(fajl));
+            foreach (var k in (JObject)seed["kiesesek"] ?? new JObject()) kiesesek[k.Key] = (int)k.Value;
             foreach (JObject s in (JArray)seed["sites"] ?? new JArray())
             {
                 var site = new Site
@@ -152,6 +155,15 @@ namespace StubServer
                 lock (zar) Ntak(ctx, torzs);
                 return;
             }
+            string utnev = ut.Substring(ut.LastIndexOf('/') + 1);
+            lock (zar)
+                if (kiesesek.TryGetValue(utnev, out int kieses) && kieses > 0)
+                {
+                    kiesesek[utnev] = kieses - 1;
+                    Naplo(utnev + " -> 503 outage");
+                    Valasz(ctx, 503, "outage");
+                    return;
+                }
             var urlap = Urlap(torzs);
             string valasz;
             lock (zar)
@@ -192,7 +204,7 @@ namespace StubServer
                         return;
                 }
             }
-            Naplo(ut.Substring(ut.LastIndexOf('/') + 1) + " -> " + (valasz.Length > 300 ? valasz.Substring(0, 300) + "..." : valasz));
+            Naplo(utnev + " -> " + (valasz.Length > 300 ? valasz.Substring(0, 300) + "..." : valasz));
             Valasz(ctx, 200, valasz);
         }
 
@@ -467,10 +479,10 @@ namespace StubServer
             {
                 var sb = new StringBuilder();
                 if (Directory.Exists(dir))
-                    foreach (var f in Directory.GetFiles(dir).OrderBy(f => f, StringComparer.Ordinal))
+                    foreach (var f in Directory.GetFiles(dir, "*", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal))
                         using (var md5 = System.Security.Cryptography.MD5.Create())
                         using (var s = File.OpenRead(f))
-                            sb.Append(BitConverter.ToString(md5.ComputeHash(s)).Replace("-", "").ToLower() + " *" + Path.GetFileName(f) + "\n");
+                            sb.Append(BitConverter.ToString(md5.ComputeHash(s)).Replace("-", "").ToLower() + " *" + f.Substring(dir.Length + 1).Replace('/', '\\') + "\n");
                 Valasz(ctx, 200, sb.ToString());
                 return;
             }
