@@ -233,7 +233,7 @@ namespace FruitSync
                 {
                     using (var stream = File.OpenRead(filename))
                     {
-                        return RemoveSpecialCharacters(BitConverter.ToString(md5.ComputeHash(stream)).Replace("-", "\u200C\u200B").ToLower());
+                        return RemoveSpecialCharacters(BitConverter.ToString(md5.ComputeHash(stream)).Replace("-", "").ToLower());
                     }
                 }
             }
@@ -263,13 +263,12 @@ namespace FruitSync
             }
         }
 
-        private void chekcsumbetolt()
+        private void checksumbetolt()
         {
             checksum = new List<checksumtype>();
             try
             {
                 string rootfolder = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\";
-                string updatedir = rootfolder + "update\\";
                 string[] files;
                 files = System.IO.Directory.GetFiles(rootfolder, "*.*", System.IO.SearchOption.AllDirectories);
                 for (int j = 0; j < files.Length; j++)
@@ -333,7 +332,7 @@ namespace FruitSync
 
                 if (!System.IO.Directory.Exists(updatedir))
                     System.IO.Directory.CreateDirectory(updatedir);
-                if (nehabetolt == 0 || checksum == null) chekcsumbetolt();
+                if (nehabetolt == 0 || checksum == null) checksumbetolt();
                 nehabetolt++;
                 if (nehabetolt > 10) nehabetolt = 0;
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
@@ -348,7 +347,7 @@ namespace FruitSync
                 request.Headers.Add("Authorization", "Basic " + encoded);
 
                 string tartalom;
-                using (var stream = ((HttpWebResponse)request.GetResponse()).GetResponseStream())
+                using (var stream = request.GetResponse().GetResponseStream())
                 {
                     using (var reader = new StreamReader(stream, Encoding.Default))
                     {
@@ -542,7 +541,7 @@ namespace FruitSync
             }
             finally
             {
-                if (kellchecksum == 1) chekcsumbetolt();
+                if (kellchecksum == 1) checksumbetolt();
                 if (kellupdate == 1)
                 {
                     if (!Program.STOPP()) timer1.Start();
