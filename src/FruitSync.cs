@@ -151,8 +151,8 @@ namespace FruitSync
         {
             try
             {
-                var utf8Bytes = System.Text.Encoding.GetEncoding(1252).GetBytes(utf16String);
-                utf16String = System.Text.Encoding.UTF8.GetString(utf8Bytes);
+                var bajtok = System.Text.Encoding.GetEncoding(1252).GetBytes(utf16String);
+                utf16String = System.Text.Encoding.UTF8.GetString(bajtok);
                 return utf16String;
 
 
@@ -252,13 +252,13 @@ namespace FruitSync
         {
             try
             {
-                string loginconfig = "c:\\fruitserverlogs";
-                if (!Directory.Exists(loginconfig))
+                string logmappa = "c:\\fruitserverlogs";
+                if (!Directory.Exists(logmappa))
                 {
-                    Directory.CreateDirectory(loginconfig);
+                    Directory.CreateDirectory(logmappa);
                 }
-                string ttt = loginconfig + @"\" + DateTime.Today.Date.ToString().Replace(":", "").Replace(" ", "").Replace(".", "").Replace("-", "") + ".txt";
-                File.AppendAllText(ttt, uzenet + "\r\n");
+                string logfajl = logmappa + @"\" + DateTime.Today.Date.ToString().Replace(":", "").Replace(" ", "").Replace(".", "").Replace("-", "") + ".txt";
+                File.AppendAllText(logfajl, uzenet + "\r\n");
             }
             catch (Exception)
             {
@@ -328,7 +328,7 @@ namespace FruitSync
                         writer.Write(adat);
                     }
                     valasz = "";
-                    using (var stream = ((HttpWebResponse)req.GetResponse()).GetResponseStream())
+                    using (var stream = req.GetResponse().GetResponseStream())
                     using (var reader = new StreamReader(stream, System.Text.Encoding.Default))
                     {
                         valasz = reader.ReadToEnd();
@@ -373,7 +373,7 @@ namespace FruitSync
                 writer.Write(adat);
             }
             string valasz = "";
-            using (var stream = ((HttpWebResponse)req.GetResponse()).GetResponseStream())
+            using (var stream = req.GetResponse().GetResponseStream())
             using (var reader = new StreamReader(stream, System.Text.Encoding.Default))
             {
                 valasz = reader.ReadToEnd();
@@ -595,12 +595,9 @@ namespace FruitSync
             string query = "";
             string sor = "";
             string debug = "";
-            string abc = "";
+            string clientsyncvalasz = "";
             int osszszinkron = 0;
             int tableadd = 0;
-
-
-            Int64 csomagszamlalas1 = (Int64)(DateTime.UtcNow - UnixEpoch).TotalMilliseconds;
 
             try
             {
@@ -666,18 +663,15 @@ namespace FruitSync
                     }
 
                     
-                    long debug_fogyaslebase_max = -1;
-                    long debug_fogyaslebase_min = -1;
+                    long zartmunkanapid = -1;
+                    long nyitottmunkanapid = -1;
 
                     try
                     {
-                        string sckt = ((string)rkey.GetValue("SyncTime"));
-                        if (sckt != "")
+                        string synctime = (string)rkey.GetValue("SyncTime");
+                        if (synctime != "")
                         {
-                            int sck = Convert.ToInt32(sckt);
-
-
-                            timer1.Interval = sck;
+                            timer1.Interval = Convert.ToInt32(synctime);
                         }
 
                     }
@@ -837,45 +831,45 @@ namespace FruitSync
                         {
                             writer.Write(poststring);
                         }
-                        using (var stream = ((HttpWebResponse)req14.GetResponse()).GetResponseStream())
+                        using (var stream = req14.GetResponse().GetResponseStream())
                         using (var reader = new StreamReader(stream, System.Text.Encoding.Default))
                         {
-                            abc = reader.ReadToEnd();
+                            clientsyncvalasz = reader.ReadToEnd();
                         }
                         if (debug == "1")
                         {
 
-                            serverlogg("===> fruitsync " + abc);
+                            serverlogg("===> fruitsync " + clientsyncvalasz);
 
                             var paramStr = "";
 
-                            foreach (Cookie cook3 in cookieContainer.GetCookies(req14.RequestUri))
+                            foreach (Cookie cookie in cookieContainer.GetCookies(req14.RequestUri))
                             {
-                                paramStr += cook3.Name + "\n";
+                                paramStr += cookie.Name + "\n";
                             }
 
-                            var loginconfig = "c:\\fruitserverlogs";
+                            var logmappa = "c:\\fruitserverlogs";
 
-                            string tttd = loginconfig + @"\" + "cookie"+DateTime.Today.Date.ToString().Replace(":", "").Replace(" ", "").Replace(".", "").Replace("-", "") + ".txt";
+                            string cookiefajl = logmappa + @"\" + "cookie"+DateTime.Today.Date.ToString().Replace(":", "").Replace(" ", "").Replace(".", "").Replace("-", "") + ".txt";
 
                             serverlogg("===> fruitsync " + paramStr);
 
-                            WriteCookiesToDisk(tttd, cookieContainer);
+                            WriteCookiesToDisk(cookiefajl, cookieContainer);
 
 
                         }
 
 
 
-                        if (abc != "1")
+                        if (clientsyncvalasz != "1")
                         {
-                            if (abc == "0")
+                            if (clientsyncvalasz == "0")
                             {
                                 hiba("Hibás apikulcs!");
                                 this.Stop();
                                 return;
                             }
-                            hiba(abc);
+                            hiba(clientsyncvalasz);
                             timer1.Enabled = true;
                             return;
                         }
@@ -1009,7 +1003,7 @@ namespace FruitSync
                             }
 
                         }
-                        Int64 maxmodositasid = 0; ;
+                        Int64 maxmodositasid = 0;
                         Int64 maxmodositasle = 0;
                         query = "SELECT IFNULL(max(modositasid), 0) FROM modositas";
                         using (MySqlCommand myCommand18 = new MySqlCommand(query, con))
@@ -1071,12 +1065,10 @@ namespace FruitSync
                         var jsonWriter = new JsonTextWriter(stringWriter);
                         jsonWriter.StringEscapeHandling = StringEscapeHandling.EscapeNonAscii;
 
-                        var sss = new JsonSerializer();
-                        sss.Serialize(jsonWriter, gep);
-                        string serializedText1 = stringWriter.ToString();
+                        new JsonSerializer().Serialize(jsonWriter, gep);
                 
                         query = "data=<BOF>007{0}<EOF>";
-                        poststring = string.Format(query, serializedText1);
+                        poststring = string.Format(query, stringWriter.ToString());
 
                         HttpWebRequest req2 = WebRequest.Create(Program.Szerver("https://api.possync.example/v30/gepcheck.php")) as HttpWebRequest;
                         req2.CookieContainer = cookieContainer;
@@ -1090,7 +1082,7 @@ namespace FruitSync
                             writer.Write(poststring);
                         }
                         sor = "";
-                        using (var stream = ((HttpWebResponse)req2.GetResponse()).GetResponseStream())
+                        using (var stream = req2.GetResponse().GetResponseStream())
                         using (var reader = new StreamReader(stream, System.Text.Encoding.Default))
                         {
                             sor = reader.ReadToEnd();
@@ -1174,7 +1166,7 @@ namespace FruitSync
                                     writer.Write(postdata);
                                 }
                                 sor = "";
-                                using (var stream = ((HttpWebResponse)req3.GetResponse()).GetResponseStream())
+                                using (var stream = req3.GetResponse().GetResponseStream())
                                 using (var reader = new StreamReader(stream, System.Text.Encoding.Default))
                                 {
                                     sor = reader.ReadToEnd();
@@ -1227,8 +1219,8 @@ namespace FruitSync
                             {
                                 foreach (XmlNode xn in torzs)
                                 {
-                                    string tablanev = xn.SelectSingleNode("tablanev").InnerText.ToString();
-                                    string tablaid = xn.SelectSingleNode("tablaid").InnerText.ToString();
+                                    string tablanev = xn.SelectSingleNode("tablanev").InnerText;
+                                    string tablaid = xn.SelectSingleNode("tablaid").InnerText;
 
                                     for (int cnt2b = 0; cnt2b < maxidmind.Count; cnt2b++)
                                     {
@@ -1239,30 +1231,25 @@ namespace FruitSync
                                             XmlNodeList sorok = xn.SelectNodes("sorok/sor");
                                             foreach (XmlNode xn2 in sorok)
                                             {
-                                                var gepid100_1 = Convert.ToInt64(xn2.SelectSingleNode("gepid").InnerText);
-                                                var max_id_1 = Convert.ToInt64(xn2.SelectSingleNode("maxid").InnerText);
-
-                                                maxidtype idib11c = new maxidtype();
-                                                idib11c.gepid = gepid100_1;
+                                                maxidtype gepmaxid = new maxidtype();
+                                                gepmaxid.gepid = Convert.ToInt64(xn2.SelectSingleNode("gepid").InnerText);
 
 
 
 
-                                                if (idib11c.gepid == -100)
+                                                if (gepmaxid.gepid == -100)
                                                 {
-
-                                                    idib11c.gepid = -100;
-                                                    idib11c.minid = -1;
-                                                    idib11c.maxid = -1000000000;
+                                                    gepmaxid.minid = -1;
+                                                    gepmaxid.maxid = -1000000000;
                                                 }
                                                 else
                                                 {
-                                                    idib11c.minid = (idib11c.gepid - 1) * 100000000;
-                                                    idib11c.maxid = idib11c.gepid * 100000000;
+                                                    gepmaxid.minid = (gepmaxid.gepid - 1) * 100000000;
+                                                    gepmaxid.maxid = gepmaxid.gepid * 100000000;
                                                 }
-                                                idib11c.raktarmaxid = max_id_1;
+                                                gepmaxid.raktarmaxid = Convert.ToInt64(xn2.SelectSingleNode("maxid").InnerText);
 
-                                                maxidmind[cnt2b].maxidek.Add(idib11c);
+                                                maxidmind[cnt2b].maxidek.Add(gepmaxid);
                                             }
 
                                         }
@@ -1291,9 +1278,7 @@ namespace FruitSync
                                 var jsonWriter11 = new JsonTextWriter(stringWriter11);
                                 jsonWriter11.StringEscapeHandling = StringEscapeHandling.EscapeNonAscii;
 
-                                var sss11 = new JsonSerializer();
-                                sss11.Serialize(jsonWriter11, gt1);
-                                string serializedText2 = stringWriter11.ToString();
+                                new JsonSerializer().Serialize(jsonWriter11, gt1);
 
                                 HttpWebRequest req4 = WebRequest.Create(Program.Szerver("https://api.possync.example/v30/getmaxides.php")) as HttpWebRequest;
                                 req4.CookieContainer = cookieContainer;
@@ -1303,7 +1288,7 @@ namespace FruitSync
                                 req4.Timeout = 60000;
 
 
-                                poststring = "data=" + serializedText2;
+                                poststring = "data=" + stringWriter11.ToString();
                                 cnt = 0;
                                 cnt2 = 0;
                                 while (cnt < 11 && cnt2 == 0)
@@ -1317,7 +1302,7 @@ namespace FruitSync
                                             writer.Write(poststring);
                                         }
                                         sor = "";
-                                        using (var stream = ((HttpWebResponse)req4.GetResponse()).GetResponseStream())
+                                        using (var stream = req4.GetResponse().GetResponseStream())
                                         using (var reader = new StreamReader(stream, System.Text.Encoding.Default))
                                         {
                                             sor = reader.ReadToEnd();
@@ -1374,37 +1359,32 @@ namespace FruitSync
                                     var root1 = doc1.DocumentElement; //get back the root element
 
                                     //get back the result using xpath
-                                    XmlNodeList kieso1 = root1.SelectNodes("sorok/sor");//XPath
+                                    XmlNodeList maxidsorok = root1.SelectNodes("sorok/sor");//XPath
 
 
 
-                                    if (kieso1.Count > 0)
+                                    if (maxidsorok.Count > 0)
                                     {
                                         listtable[cnt2b].maxidek = new List<maxidtype>();
 
-                                        foreach (XmlNode xn1 in kieso1)
+                                        foreach (XmlNode xn1 in maxidsorok)
                                         {
-                                            var gepid100_1 = Convert.ToInt64(xn1.SelectSingleNode("gepid").InnerText);
-                                            var max_id_1 = Convert.ToInt64(xn1.SelectSingleNode("maxid").InnerText);
+                                            maxidtype gepmaxid = new maxidtype();
+                                            gepmaxid.gepid = Convert.ToInt64(xn1.SelectSingleNode("gepid").InnerText);
+                                            gepmaxid.raktarmaxid = Convert.ToInt64(xn1.SelectSingleNode("maxid").InnerText);
 
-                                            maxidtype idib11c = new maxidtype();
-                                            idib11c.gepid = gepid100_1;
-                                            idib11c.raktarmaxid = max_id_1;
-
-                                            if (idib11c.gepid == -100)
+                                            if (gepmaxid.gepid == -100)
                                             {
-
-                                                idib11c.gepid = -100;
-                                                idib11c.minid = -1;
-                                                idib11c.maxid = -1000000000;
+                                                gepmaxid.minid = -1;
+                                                gepmaxid.maxid = -1000000000;
                                             }
                                             else
                                             {
-                                                idib11c.minid = (idib11c.gepid - 1) * 100000000;
-                                                idib11c.maxid = idib11c.gepid * 100000000;
+                                                gepmaxid.minid = (gepmaxid.gepid - 1) * 100000000;
+                                                gepmaxid.maxid = gepmaxid.gepid * 100000000;
                                             }
 
-                                            listtable[cnt2b].maxidek.Add(idib11c);
+                                            listtable[cnt2b].maxidek.Add(gepmaxid);
                                         }
 
                                     }
@@ -1505,9 +1485,9 @@ namespace FruitSync
                                 }
                             }
 
-                            ideellenortipus idib22 = new ideellenortipus();
-                            idib22.tablanev = maxidmind[cnt2b].tablanev;
-                            idib22.tablaid = maxidmind[cnt2b].tablaid;
+                            ideellenortipus tablamaxidek = new ideellenortipus();
+                            tablamaxidek.tablanev = maxidmind[cnt2b].tablanev;
+                            tablamaxidek.tablaid = maxidmind[cnt2b].tablaid;
                             List<long> tartalom = new List<long>();
 
 
@@ -1541,9 +1521,9 @@ namespace FruitSync
 
 
 
-                            idib22.maxidek = tartalom;
+                            tablamaxidek.maxidek = tartalom;
 
-                            mid.Add(idib22);
+                            mid.Add(tablamaxidek);
 
                         }
                         mid2.tablaid = "maxmodos";
@@ -1619,7 +1599,7 @@ namespace FruitSync
                                     writer.Write(poststring);
                                 }
                                 sor = "";
-                                using (var stream = ((HttpWebResponse)req5.GetResponse()).GetResponseStream())
+                                using (var stream = req5.GetResponse().GetResponseStream())
                                 using (var reader = new StreamReader(stream, System.Text.Encoding.Default))
                                 {
                                     sor = reader.ReadToEnd();
@@ -1876,9 +1856,9 @@ namespace FruitSync
                                                     query = query + " UNION SELECT " + gepid12.ToString() + " as gepid, IFNULL( max(" + maxidmind[cnt2b].tablaid + "), " + ((gepid12 - 1) * 100000000).ToString() + ")  as maxid FROM " + maxidmind[cnt2b].tablanev + " WHERE " + maxidmind[cnt2b].tablanev + "." + maxidmind[cnt2b].tablaid + ">" + ((gepid12 - 1) * 100000000).ToString() + " AND " + maxidmind[cnt2b].tablanev + "." + maxidmind[cnt2b].tablaid + "<" + (gepid12 * 100000000).ToString();
                                                 }
                                             }
-                                            ideellenortipus idib23 = new ideellenortipus();
-                                            idib23.tablanev = maxidmind[cnt2b].tablanev;
-                                            idib23.tablaid = maxidmind[cnt2b].tablaid;
+                                            ideellenortipus tablamaxidek = new ideellenortipus();
+                                            tablamaxidek.tablanev = maxidmind[cnt2b].tablanev;
+                                            tablamaxidek.tablaid = maxidmind[cnt2b].tablaid;
                                             List<long> tartalom2 = new List<long>();
                                             using (MySqlCommand myCommand12 = new MySqlCommand(query, con))
                                             {
@@ -1898,8 +1878,8 @@ namespace FruitSync
                                                     }
                                                 }
                                             }
-                                            idib23.maxidek = tartalom2;
-                                            mid.Add(idib23);
+                                            tablamaxidek.maxidek = tartalom2;
+                                            mid.Add(tablamaxidek);
                                         }
                                     }
                                     hazhozmaxidek(con, idellenor);
@@ -2018,7 +1998,7 @@ namespace FruitSync
                                             {
                                                 while (reader.Read() && sordb < 100)
                                                 {
-                                                    munkanapfigyeles(reader, tablanev, ref debug_fogyaslebase_min, ref debug_fogyaslebase_max);
+                                                    munkanapfigyeles(reader, tablanev, ref nyitottmunkanapid, ref zartmunkanapid);
                                                     mids.AppendChild(sorxml(feldoc, reader, tablanev, tablaid, "0", "-1"));
                                                     sordb++;
                                                 }
@@ -2237,7 +2217,7 @@ namespace FruitSync
                                         {
                                             while (reader.Read())
                                             {
-                                                munkanapfigyeles(reader, modtablanev, ref debug_fogyaslebase_min, ref debug_fogyaslebase_max);
+                                                munkanapfigyeles(reader, modtablanev, ref nyitottmunkanapid, ref zartmunkanapid);
                                                 mids.AppendChild(sorxml(feldoc, reader, modtablanev, modtablaid, "1", utolsomodositasle.ToString()));
                                                 sordb++;
                                             }
@@ -2646,12 +2626,12 @@ namespace FruitSync
                             if (fogyavan == "1")
                             {
                                 long elozomunkanap = -1;
-                                if (debug_fogyaslebase_min != -1)
+                                if (nyitottmunkanapid != -1)
                                 {
                                     query = "SELECT munkanapid FROM munkanap WHERE nyitas_ido < (SELECT nyitas_ido - INTERVAL 5 second FROM munkanap where munkanapid = @munkanap_id) AND tipus = 1 ORDER BY nyitas_ido DESC LIMIT 1";
                                     using (MySqlCommand myCommand82 = new MySqlCommand(query, con))
                                     {
-                                        myCommand82.Parameters.AddWithValue("@munkanap_id", debug_fogyaslebase_min);
+                                        myCommand82.Parameters.AddWithValue("@munkanap_id", nyitottmunkanapid);
                                         using (MySqlDataReader reader = myCommand82.ExecuteReader())
                                         {
                                             while (reader.Read())
@@ -2661,12 +2641,12 @@ namespace FruitSync
                                         }
                                     }
                                 }
-                                else if (debug_fogyaslebase_max != -1)
+                                else if (zartmunkanapid != -1)
                                 {
                                     query = "SELECT munkanapid FROM munkanap WHERE nyitas_ido < (SELECT nyitas_ido - INTERVAL 5 second FROM munkanap where munkanapid = @munkanap_id) AND tipus = 1 ORDER BY nyitas_ido DESC LIMIT 1";
                                     using (MySqlCommand myCommand83 = new MySqlCommand(query, con))
                                     {
-                                        myCommand83.Parameters.AddWithValue("@munkanap_id", debug_fogyaslebase_max);
+                                        myCommand83.Parameters.AddWithValue("@munkanap_id", zartmunkanapid);
                                         using (MySqlDataReader reader = myCommand83.ExecuteReader())
                                         {
                                             while (reader.Read())
@@ -2675,7 +2655,7 @@ namespace FruitSync
                                             }
                                         }
                                     }
-                                    poststring = "apikey=" + apikey + "&munkanapid=" + debug_fogyaslebase_max.ToString();
+                                    poststring = "apikey=" + apikey + "&munkanapid=" + zartmunkanapid.ToString();
                                     HttpWebRequest req13 = WebRequest.Create(Program.Szerver("https://cloud.possync.example/raktar/fogyas3.php")) as HttpWebRequest;
                                     req13.Method = "POST";
                                     req13.ContentType = "application/x-www-form-urlencoded";
@@ -2712,17 +2692,17 @@ namespace FruitSync
                     {
                         writer.Write(poststring2);
                     }
-                    string abcd = "";
-                    using (var stream = ((HttpWebResponse)req.GetResponse()).GetResponseStream())
+                    string datumvalasz = "";
+                    using (var stream = req.GetResponse().GetResponseStream())
                     using (var reader = new StreamReader(stream, System.Text.Encoding.Default))
                     {
-                        abcd = reader.ReadToEnd();
+                        datumvalasz = reader.ReadToEnd();
                     }
                     try
                     {
-                        if (abcd != "" && abcd.IndexOf("|") != -1)
+                        if (datumvalasz != "" && datumvalasz.IndexOf("|") != -1)
                         {
-                            var tomb = abcd.Split('|');
+                            var tomb = datumvalasz.Split('|');
                             if (tomb[0] == "1")
                             {
                             
@@ -2751,8 +2731,6 @@ namespace FruitSync
                     }
                     catch { }
                     EventLog.WriteEntry("Szinkron Sikeres!");
-
-                    Int64 csomagszamlalas2 = (Int64)(DateTime.UtcNow - UnixEpoch).TotalMilliseconds;
 
                 }
 
