@@ -134,7 +134,7 @@ namespace FruitSync
             }
         }
         /// <summary>
-        /// The same parse and format rules as rendelesKezdete apply; the shown code never checks
+        /// The same parse and format rules as rendelesKezdete apply; nothing checks
         /// that the end falls after the start.
         /// </summary>
         public string rendelesVege

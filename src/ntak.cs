@@ -20,7 +20,7 @@ namespace FruitSync
     public class ntak
     {
         public Timer ntaktimer1;
-        const SecurityProtocolType tls13 = (SecurityProtocolType)12288;
+        const SecurityProtocolType tls13 = SecurityProtocolType.Tls13;
 
         public string[] jegyervenyessegtipusok = new string[] { "EGYEB", "HETI_JEGY", "HAVI_JEGY", "EGYSZERI", "NAPI_JEGY" };
        // Vegyes, Nyugdijas, Idos, Gyerek, Felnott, Master DIAK
@@ -133,7 +133,7 @@ namespace FruitSync
                     {
                         ntak2 = "0" + ntak2;
                     }
-                    string ntak = ntak1 + ntak2;
+                    string ntakelotag = ntak1 + ntak2;
                     if (Program.FruitSync.myConnectionString == "") return;
                     using (MySqlConnection databaseConnection = new MySqlConnection(Program.FruitSync.myConnectionString))
                     {
@@ -276,7 +276,7 @@ namespace FruitSync
                                 }
                             }
                         }
-                        string ntakviheti = "";
+                        string taroltntakhiba = "";
                         int ii = 0;
                         while (ii < szamlak.Count)
                         {
@@ -294,9 +294,9 @@ namespace FruitSync
                                 int NTAKprovid = 1;
                                 int hazhozfutardij = 0; //BUG 2020.12.09 v4.4.0
                                 
-                                ntakviheti = "";
+                                taroltntakhiba = "";
                                 string hibaval = "";
-                                List<ntakmenu> ntt = new List<ntakmenu>();
+                                List<ntakmenu> menutetelek = new List<ntakmenu>();
                                 elso = 0;
                                 sqlparancs = @"SELECT DATE_FORMAT(DATE(datum), '%Y-%m-%d') as targynap, IFNULL(asztal_rendeles.aktivelvitel, 0) AS elvitel, tk.valtoszam, tk2.valtoszam, termek_nev, ntakkat, tk.valtoszam * rendeles.termek_db / tk2.valtoszam as mennyiseg, kiszerelesnev,  IFNULL(fizetett_ar, termek_ar) as eladasi_ar
                             , DATE_FORMAT(asztal_rendeles.kezdoido, '%Y-%m-%d %H:%i:%s') AS kezdoido
@@ -326,7 +326,7 @@ namespace FruitSync
 
                                             if (elso == 0)
                                             {
-                                                ntakviheti = MyDReader["ntakhiba"].ToString();
+                                                taroltntakhiba = MyDReader["ntakhiba"].ToString();
                                                 int.TryParse(MyDReader["ntakproba"].ToString(), out ntakprobanr);
                                             }
                                             if (DBNull.Value.Equals(MyDReader["ntakkiszid"]))
@@ -370,14 +370,14 @@ namespace FruitSync
                                                     if (NTAKvegosszeg > 0 || DBNull.Value.Equals(MyDReader["sstorno_id"]))
                                                     {
                                                         NTAKszamla.order.rendelesBesorolasa = ntakrendelesBesorolasatipus.NORMAL;
-                                                        NTAKszamla.order.orderUID = ntak + szamlak[ii].ToString();
+                                                        NTAKszamla.order.orderUID = ntakelotag + szamlak[ii].ToString();
                                                     }
                                                     else
                                                     {
                                                         NTAKszamla.order.rendelesBesorolasa = ntakrendelesBesorolasatipus.SZTORNO; // 2020.10.21 +kerekites nem kell toltese
                                                         NTAKvegosszeg = -1 * NTAKvegosszeg;
                                                         NTAKkerekites = -1 * NTAKkerekites;
-                                                        NTAKszamla.order.orderUID = ntak + MyDReader["sstorno_id"].ToString();
+                                                        NTAKszamla.order.orderUID = ntakelotag + MyDReader["sstorno_id"].ToString();
                                                     }
                                                     
                                                 }
@@ -401,11 +401,11 @@ namespace FruitSync
                                                     }
                                                     else
                                                     {
-                                                        int hibakat = Convert.ToInt32(MyDReader["ntakkat"]);
-                                                        if (ntakkate.ContainsKey(hibakat))
+                                                        int ntakkat = Convert.ToInt32(MyDReader["ntakkat"]);
+                                                        if (ntakkate.ContainsKey(ntakkat))
                                                         {
-                                                            rend.fokategoria = ntakkate[hibakat].fokat;
-                                                            rend.alkategoria = ntakkate[hibakat].alkat;
+                                                            rend.fokategoria = ntakkate[ntakkat].fokat;
+                                                            rend.alkategoria = ntakkate[ntakkat].alkat;
                                                         }
                                                         else
                                                         {
@@ -518,11 +518,11 @@ namespace FruitSync
                                                     }
                                                     else
                                                     {
-                                                        int hibakat = Convert.ToInt32(MyDReader["ntakkat"]);
-                                                        if (ntakkate.ContainsKey(hibakat))
+                                                        int ntakkat = Convert.ToInt32(MyDReader["ntakkat"]);
+                                                        if (ntakkate.ContainsKey(ntakkat))
                                                         {
-                                                            temp.fokategoria = ntakkate[hibakat].fokat;
-                                                            temp.alkategoria = ntakkate[hibakat].alkat;
+                                                            temp.fokategoria = ntakkate[ntakkat].fokat;
+                                                            temp.alkategoria = ntakkate[ntakkat].alkat;
                                                         }
                                                         else
                                                         {
@@ -531,7 +531,7 @@ namespace FruitSync
                                                         }
                                                     }
 
-                                                    ntt.Add(temp);
+                                                    menutetelek.Add(temp);
                                                 }
 
 
@@ -546,39 +546,39 @@ namespace FruitSync
                                 }
 
                                 // Bontas csak a menu tetelekre
-                                for (int bbb = 0; bbb < ntt.Count; bbb++)
+                                for (int fej = 0; fej < menutetelek.Count; fej++)
                                 {
 
                                     // A row whose menu_id equals its own rendelesid is the menu
                                     // head. Child rows point at the head's rendelesid, and only
                                     // heads start the split.
-                                    if ( ntt[bbb].menu_id == ntt[bbb].rendelesid)
+                                    if ( menutetelek[fej].menu_id == menutetelek[fej].rendelesid)
                                     {
                                         int legelso = -1;
                                         double osszar = 0;
-                                        double alapar = ntt[bbb].eredetidarab;
-                                        double rendelestetelossz = Math.Round(ntt[bbb].eladasi_ar * alapar, 0, MidpointRounding.AwayFromZero);
-                                        for (int sss = 0; sss < ntt.Count; sss++)
+                                        double alapar = menutetelek[fej].eredetidarab;
+                                        double rendelestetelossz = Math.Round(menutetelek[fej].eladasi_ar * alapar, 0, MidpointRounding.AwayFromZero);
+                                        for (int tag = 0; tag < menutetelek.Count; tag++)
                                         {
-                                            if (ntt[sss].menu_id == ntt[bbb].rendelesid && sss != bbb)
+                                            if (menutetelek[tag].menu_id == menutetelek[fej].rendelesid && tag != fej)
                                             {
-                                                 legelso = sss;
-                                                osszar += ntt[sss].termek_ar;
+                                                 legelso = tag;
+                                                osszar += menutetelek[tag].termek_ar;
                                             }
                                         }
                                         if (legelso == -1)
                                         {
                                             rendelesTetelektype rend = new rendelesTetelektype();
-                                            rend.megnevezes = ntt[bbb].megnevezes;
-                                            rend.fokategoria = ntt[bbb].fokategoria;
-                                            rend.alkategoria = ntt[bbb].alkategoria;
-                                            rend.afaKategoria = ntt[bbb].afaKategoria;
-                                            rend.mennyisegiEgyseg = ntt[bbb].mennyisegiEgyseg;
+                                            rend.megnevezes = menutetelek[fej].megnevezes;
+                                            rend.fokategoria = menutetelek[fej].fokategoria;
+                                            rend.alkategoria = menutetelek[fej].alkategoria;
+                                            rend.afaKategoria = menutetelek[fej].afaKategoria;
+                                            rend.mennyisegiEgyseg = menutetelek[fej].mennyisegiEgyseg;
 
                                             if (NTAKszamla.order.rendelesBesorolasa == ntakrendelesBesorolasatipus.SZTORNO)
-                                                rend.mennyiseg = -1 * ntt[bbb].mennyiseg * alapar;
+                                                rend.mennyiseg = -1 * menutetelek[fej].mennyiseg * alapar;
                                             else
-                                                rend.mennyiseg = ntt[bbb].mennyiseg * alapar;
+                                                rend.mennyiseg = menutetelek[fej].mennyiseg * alapar;
                                             rend.tetelszam = 1;
                                            
                                             // A menu with no child rows is sent as one line priced
@@ -591,22 +591,22 @@ namespace FruitSync
                                         else
                                         {
                                             double osszesbontott = 0;
-                                            for (int sss = 0; sss < ntt.Count; sss++)
+                                            for (int tag = 0; tag < menutetelek.Count; tag++)
                                             {
-                                                if (ntt[sss].menu_id == ntt[bbb].rendelesid && sss != bbb)
+                                                if (menutetelek[tag].menu_id == menutetelek[fej].rendelesid && tag != fej)
                                                 {
                                                     rendelesTetelektype rend = new rendelesTetelektype();
-                                                    rend.megnevezes = ntt[sss].megnevezes;
-                                                    rend.fokategoria = ntt[sss].fokategoria;
-                                                    rend.alkategoria = ntt[sss].alkategoria;
-                                                    rend.afaKategoria = ntt[sss].afaKategoria;
-                                                    rend.mennyisegiEgyseg = ntt[sss].mennyisegiEgyseg;
+                                                    rend.megnevezes = menutetelek[tag].megnevezes;
+                                                    rend.fokategoria = menutetelek[tag].fokategoria;
+                                                    rend.alkategoria = menutetelek[tag].alkategoria;
+                                                    rend.afaKategoria = menutetelek[tag].afaKategoria;
+                                                    rend.mennyisegiEgyseg = menutetelek[tag].mennyisegiEgyseg;
                                                     if (NTAKszamla.order.rendelesBesorolasa == ntakrendelesBesorolasatipus.SZTORNO)
-                                                        rend.mennyiseg = -1 * ntt[sss].mennyiseg * alapar;
+                                                        rend.mennyiseg = -1 * menutetelek[tag].mennyiseg * alapar;
                                                     else
-                                                        rend.mennyiseg = ntt[sss].mennyiseg * alapar;
+                                                        rend.mennyiseg = menutetelek[tag].mennyiseg * alapar;
                                                     rend.tetelszam = 1;
-                                                    if (sss != legelso)
+                                                    if (tag != legelso)
                                                     {
                                                         // A menu's total is spread over its children in
                                                         // proportion to each child's list price, and only
@@ -616,7 +616,7 @@ namespace FruitSync
                                                         // add up exactly to rendelestetelossz. Example:
                                                         // total 3 000, children priced 600, 300, 100 (osszar
                                                         // 1 000): 1 800, 900, then 300 as the remainder.
-                                                        rend.bruttoEgysegar = Math.Round(ntt[sss].termek_ar * rendelestetelossz / osszar, 0, MidpointRounding.AwayFromZero);
+                                                        rend.bruttoEgysegar = Math.Round(menutetelek[tag].termek_ar * rendelestetelossz / osszar, 0, MidpointRounding.AwayFromZero);
                                                         osszesbontott += rend.bruttoEgysegar;
                                                     }
                                                     else
@@ -919,14 +919,14 @@ namespace FruitSync
                                             mehetdel -= ossz;
                                         }
                                     }
-                                    double ossszbe = 0;
+                                    double osszbe = 0;
                                     for (int y = NTAKszamla.order.fizetesiInformaciok.fizetesiModok.Count - 1; y >= 0; y--)
                                     {
                                         if (NTAKszamla.order.fizetesiInformaciok.fizetesiModok[y].fizetettOsszegHUF == 0)
                                             NTAKszamla.order.fizetesiInformaciok.fizetesiModok.RemoveAt(y);
                                         else
                                         {
-                                            ossszbe += NTAKszamla.order.fizetesiInformaciok.fizetesiModok[y].fizetettOsszegHUF;
+                                            osszbe += NTAKszamla.order.fizetesiInformaciok.fizetesiModok[y].fizetettOsszegHUF;
                                         }
                                     }
 
@@ -995,10 +995,10 @@ namespace FruitSync
                                 else if (hibaa == 0)
                                 {
 
-                                    string quote;
-                                    quote = JsonConvert.SerializeObject(NTAKszamla);
-                                    quote = quote.Replace(",\"osszesitettIndoklasa\":null", ""); // A NULL objektum az api-nak nem fontos, így kiszedjük
-                                    if (Program.FruitSync.debugg=="1") Program.FruitSync.hiba(quote);
+                                    string json;
+                                    json = JsonConvert.SerializeObject(NTAKszamla);
+                                    json = json.Replace(",\"osszesitettIndoklasa\":null", ""); // A NULL objektum az api-nak nem fontos, így kiszedjük
+                                    if (Program.FruitSync.debugg=="1") Program.FruitSync.hiba(json);
                                     System.Net.ServicePointManager.Expect100Continue = true;
                                     System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                                     HttpWebRequest httpWebRequest = null;
@@ -1010,11 +1010,11 @@ namespace FruitSync
                                     httpWebRequest.Timeout = 5000;
                                     httpWebRequest.Headers.Add("Authorization", "Bearer " + NTAKazon);
 
-                                    using (var streamWriter = httpWebRequest.GetRequestStream())
+                                    using (var stream = httpWebRequest.GetRequestStream())
                                     {
-                                        using (var streamWriter2 = new StreamWriter(streamWriter, Encoding.UTF8))
+                                        using (var writer = new StreamWriter(stream, Encoding.UTF8))
                                         {
-                                            streamWriter2.Write(quote);
+                                            writer.Write(json);
                                         }
                                     }
                                     string result = "";
@@ -1025,7 +1025,7 @@ namespace FruitSync
                                     }
                                     if (result == "")
                                     {
-                                        Program.FruitSync.hiba("NINCS VÁLASZ" + quote);
+                                        Program.FruitSync.hiba("NINCS VÁLASZ" + json);
                                     }
                                     ntakvalasz valasz;
                                     valasz = JsonConvert.DeserializeObject<ntakvalasz>(result);
@@ -1051,11 +1051,11 @@ namespace FruitSync
                                         sqlparancs = @"UPDATE rendeles_szamlak SET modo = -1 , ntakhiba = @ntakhiba, ntakproba = IFNULL(ntakproba, 0) +1   WHERE szamlakid  = '" + szamlak[ii].ToString() + "'";
                                         using (MySqlCommand komm = new MySqlCommand(sqlparancs, databaseConnection))
                                         {
-                                            string a1 = Program.Subs(hibasszamlaid + " " + result, 255);
-                                            komm.Parameters.AddWithValue("@ntakhiba", a1);
+                                            string hibaszoveg = Program.Subs(hibasszamlaid + " " + result, 255);
+                                            komm.Parameters.AddWithValue("@ntakhiba", hibaszoveg);
                                             komm.ExecuteNonQuery();
                                         }
-                                        if (Program.FruitSync.debugg == "1") { Program.FruitSync.hiba(szamlak[ii].ToString() + " ==> " + quote); Program.FruitSync.hiba(szamlak[ii].ToString() + " <== " + result);  }
+                                        if (Program.FruitSync.debugg == "1") { Program.FruitSync.hiba(szamlak[ii].ToString() + " ==> " + json); Program.FruitSync.hiba(szamlak[ii].ToString() + " <== " + result);  }
                                     }
                                 }
                                 else // NEM NEM VAN HIBA
@@ -1067,9 +1067,9 @@ namespace FruitSync
                                     sqlparancs = @"UPDATE rendeles_szamlak SET  modo = -1 , ntakhiba = @ntakhiba   WHERE szamlakid  = '" + szamlak[ii].ToString() + "'";
                                     using (MySqlCommand komm = new MySqlCommand(sqlparancs, databaseConnection))
                                     {
-                                        string a1 = Program.Subs(hibaval, 255);
-                                        komm.Parameters.AddWithValue("@ntakhiba", a1);
-                                        if (a1 != ntakviheti)
+                                        string hibaszoveg = Program.Subs(hibaval, 255);
+                                        komm.Parameters.AddWithValue("@ntakhiba", hibaszoveg);
+                                        if (hibaszoveg != taroltntakhiba)
                                         {
                                             komm.ExecuteNonQuery();
                                         }
@@ -1084,10 +1084,10 @@ namespace FruitSync
                                 sqlparancs = @"UPDATE rendeles_szamlak SET modo=-1, ntakhiba = @ntakhiba   WHERE szamlakid  = '" + szamlak[ii].ToString() + "'";
                                 using (MySqlCommand komm = new MySqlCommand(sqlparancs, databaseConnection))
                                 {
-                                    string a1 = Program.Subs(hibasszamlaid.ToString() + " " + ew.Message + ew.StackTrace, 255);
+                                    string hibaszoveg = Program.Subs(hibasszamlaid.ToString() + " " + ew.Message + ew.StackTrace, 255);
 
-                                    komm.Parameters.AddWithValue("@ntakhiba", a1);
-                                    if (a1 != ntakviheti)
+                                    komm.Parameters.AddWithValue("@ntakhiba", hibaszoveg);
+                                    if (hibaszoveg != taroltntakhiba)
                                     {
                                         komm.ExecuteNonQuery();
                                     }
@@ -1100,9 +1100,9 @@ namespace FruitSync
 
                                 using (MySqlCommand komm = new MySqlCommand(sqlparancs, databaseConnection))
                                 {
-                                    string a1 = Program.Subs(hibasszamlaid.ToString() + " " + ex.Message + ex.StackTrace, 255);
+                                    string hibaszoveg = Program.Subs(hibasszamlaid.ToString() + " " + ex.Message + ex.StackTrace, 255);
 
-                                    komm.Parameters.AddWithValue("@ntakhiba", a1);
+                                    komm.Parameters.AddWithValue("@ntakhiba", hibaszoveg);
                                     komm.ExecuteNonQuery();
                                 }
 
@@ -1180,7 +1180,7 @@ namespace FruitSync
                                         ntakjegytype NTAKjegy = new ntakjegytype();
                                         double NTAKkerekites = 0;
                                         string hibaval = "";
-                                        ntakviheti = "";
+                                        taroltntakhiba = "";
 
                                         elso = 0;
                                         sqlparancs = @"SELECT DATE_FORMAT(DATE(datum), '%Y-%m-%d') as targynap, IFNULL(asztal_rendeles.aktivelvitel, 0) AS elvitel, tk.valtoszam, tk2.valtoszam, termek_nev, ntakkat, tk.valtoszam * rendeles.termek_db / tk2.valtoszam as mennyiseg, kiszerelesnev,  IFNULL(fizetett_ar, termek_ar) as eladasi_ar, IFNULL(jegy_jegyervenyessegtipusa, 0) as jegy_jegyervenyessegtipusa, IFNULL(jegy_korcsoport, 0) as jegy_korcsoport
@@ -1205,7 +1205,7 @@ namespace FruitSync
                                                 while (MyDReader.Read() && hibaa2 == 0)
                                                 {
                                                     if (elso == 0)
-                                                        ntakviheti = MyDReader["ntakhiba"].ToString();
+                                                        taroltntakhiba = MyDReader["ntakhiba"].ToString();
                                                     if (DBNull.Value.Equals(MyDReader["ntakkiszid"]))
                                                     {
                                                         hibaa2 = 1;
@@ -1229,41 +1229,41 @@ namespace FruitSync
                                                                 NTAKkerekites = Convert.ToDouble(MyDReader["szamla_kerekites"]);
                                                             }
                                                             elso++;
-                                                            eladottJegyektype junk = new eladottJegyektype();
+                                                            eladottJegyektype jegy = new eladottJegyektype();
                                                             if (MyDReader["afa_ertek"].ToString() == "5")
-                                                                junk.afaKategoria = ntakafaKategoriatype.A_5;
+                                                                jegy.afaKategoria = ntakafaKategoriatype.A_5;
                                                             else if (MyDReader["afa_ertek"].ToString() == "18")
-                                                                junk.afaKategoria = ntakafaKategoriatype.B_18;
+                                                                jegy.afaKategoria = ntakafaKategoriatype.B_18;
                                                             else if (MyDReader["afa_ertek"].ToString() == "27")
-                                                                junk.afaKategoria = ntakafaKategoriatype.C_27;
+                                                                jegy.afaKategoria = ntakafaKategoriatype.C_27;
                                                             else if (MyDReader["afa_ertek"].ToString() == "0")
-                                                                junk.afaKategoria = ntakafaKategoriatype.E_0;
-                                                            junk.azonnalFelhasznalt = false; // 2025.02.27
+                                                                jegy.afaKategoria = ntakafaKategoriatype.E_0;
+                                                            jegy.azonnalFelhasznalt = false; // 2025.02.27
                                                            
-                                                            junk.bruttoAr = Math.Round(Convert.ToDouble(MyDReader["eladasi_ar"]), 0, MidpointRounding.AwayFromZero).ToString();
-                                                            junk.ervenyessegKezdete = DateTime.Now.ToString("o", CultureInfo.InvariantCulture);
-                                                            junk.jegyAzonosito = "AUTO"; // 2023.05.26. UUID nem jo
+                                                            jegy.bruttoAr = Math.Round(Convert.ToDouble(MyDReader["eladasi_ar"]), 0, MidpointRounding.AwayFromZero).ToString();
+                                                            jegy.ervenyessegKezdete = DateTime.Now.ToString("o", CultureInfo.InvariantCulture);
+                                                            jegy.jegyAzonosito = "AUTO"; // 2023.05.26. UUID nem jo
                                                             // The stored number is used directly as an array
                                                             // index, with 0 to 4 valid for validity and 0 to 5
                                                             // for age group. Any other value throws, and that is
                                                             // recorded as a failed try.
-                                                            junk.jegyErvenyessegTipusa = jegyervenyessegtipusok[Convert.ToInt32(MyDReader["jegy_jegyervenyessegtipusa"].ToString())];
-                                                            junk.jegyMegnevezes = ekezetconvert(MyDReader["termek_nev"].ToString()) + " " + ekezetconvert(MyDReader["kiszerelesnev"].ToString());
-                                                            junk.jegyMegnevezes = ekezetconvert(MyDReader["termek_nev"].ToString()) + " " + ekezetconvert(MyDReader["kiszerelesnev"].ToString());
-                                                            junk.kedvezmenyek = new List<string>();
-                                                            junk.korcsoport = korcsoportok[Convert.ToInt32(MyDReader["jegy_korcsoport"].ToString())];
-                                                            junk.touristCardId = "";
-                                                            junk.maxBelepesekSzama = 1;
-                                                            junk.ntakRendszerKategoria = "EGYENI";
+                                                            jegy.jegyErvenyessegTipusa = jegyervenyessegtipusok[Convert.ToInt32(MyDReader["jegy_jegyervenyessegtipusa"].ToString())];
+                                                            jegy.jegyMegnevezes = ekezetconvert(MyDReader["termek_nev"].ToString()) + " " + ekezetconvert(MyDReader["kiszerelesnev"].ToString());
+                                                            jegy.jegyMegnevezes = ekezetconvert(MyDReader["termek_nev"].ToString()) + " " + ekezetconvert(MyDReader["kiszerelesnev"].ToString());
+                                                            jegy.kedvezmenyek = new List<string>();
+                                                            jegy.korcsoport = korcsoportok[Convert.ToInt32(MyDReader["jegy_korcsoport"].ToString())];
+                                                            jegy.touristCardId = "";
+                                                            jegy.maxBelepesekSzama = 1;
+                                                            jegy.ntakRendszerKategoria = "EGYENI";
                                                             if (MyDReader["ntakkat"].ToString() == "43")
-                                                                junk.ntakRendszerKategoria = "CSOPORTOS";
+                                                                jegy.ntakRendszerKategoria = "CSOPORTOS";
                                                             if (MyDReader["ntakkat"].ToString() == "44")
-                                                                junk.ntakRendszerKategoria = "CSALADI";
+                                                                jegy.ntakRendszerKategoria = "CSALADI";
                                                             if (MyDReader["ntakkat"].ToString() == "45")
-                                                                junk.ntakRendszerKategoria = "ONALLO_BELEPESRE_NEM_JOGOSITO";
-                                                            junk.szemelyekSzama = 1;
-                                                            junk.tssProgramAzonosito = "DEFAULT";
-                                                            NTAKjegy.eladottJegyek.Add(junk);
+                                                                jegy.ntakRendszerKategoria = "ONALLO_BELEPESRE_NEM_JOGOSITO";
+                                                            jegy.szemelyekSzama = 1;
+                                                            jegy.tssProgramAzonosito = "DEFAULT";
+                                                            NTAKjegy.eladottJegyek.Add(jegy);
                                                         }
                                                     }
                                                 } // whilw
@@ -1338,11 +1338,11 @@ namespace FruitSync
                                         if (hibaa2 == 0) // 2021.10.13
                                         {
 
-                                            ntakjegyfulltype utol = new ntakjegyfulltype();
-                                            utol.providerID = jegyntakproviderid;
-                                            utol.transaction = NTAKjegy;
-                                            string quote;
-                                            quote = JsonConvert.SerializeObject(utol);
+                                            ntakjegyfulltype ntakjegyfull = new ntakjegyfulltype();
+                                            ntakjegyfull.providerID = jegyntakproviderid;
+                                            ntakjegyfull.transaction = NTAKjegy;
+                                            string json;
+                                            json = JsonConvert.SerializeObject(ntakjegyfull);
                                             System.Net.ServicePointManager.Expect100Continue = true;
                                             System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                                             HttpWebRequest httpWebRequest = null;
@@ -1354,11 +1354,11 @@ namespace FruitSync
                                             httpWebRequest.Timeout = 15000;
                                             httpWebRequest.Headers.Add("Authorization", "Bearer " + jegyntakid);
 
-                                            using (var streamWriter = httpWebRequest.GetRequestStream())
+                                            using (var stream = httpWebRequest.GetRequestStream())
                                             {
-                                                using (var streamWriter2 = new StreamWriter(streamWriter, Encoding.UTF8))
+                                                using (var writer = new StreamWriter(stream, Encoding.UTF8))
                                                 {
-                                                    streamWriter2.Write(quote);
+                                                    writer.Write(json);
                                                 }
                                             }
                                             string result = "";
@@ -1369,7 +1369,7 @@ namespace FruitSync
                                             }
                                             if (result == "")
                                             {
-                                                Program.FruitSync.hiba("NINCS VÁLASZ" + quote);
+                                                Program.FruitSync.hiba("NINCS VÁLASZ" + json);
                                             }
                                             ntakvalaszjegy valasz;
                                             valasz = JsonConvert.DeserializeObject<ntakvalaszjegy>(result);
@@ -1386,13 +1386,13 @@ namespace FruitSync
                                             }
                                             else
                                             {
-                                                serverlogg("===>" + quote);
+                                                serverlogg("===>" + json);
                                                 serverlogg("<===" + result);
                                                 sqlparancs = @"UPDATE rendeles_szamlak SET modo=-1, ntakhiba = @ntakhiba, ntakproba = IFNULL(ntakproba, 0) +1   WHERE szamlakid  = '" + szamlak[jj].ToString() + "'";
                                                 using (MySqlCommand komm = new MySqlCommand(sqlparancs, databaseConnection))
                                                 {
-                                                    string a1 = Program.Subs(hibasszamlaid.ToString() + " " + result, 255);
-                                                    komm.Parameters.AddWithValue("@ntakhiba", a1);
+                                                    string hibaszoveg = Program.Subs(hibasszamlaid.ToString() + " " + result, 255);
+                                                    komm.Parameters.AddWithValue("@ntakhiba", hibaszoveg);
                                                     komm.ExecuteNonQuery();
                                                 }
                                             }
@@ -1404,10 +1404,10 @@ namespace FruitSync
 
                                         using (MySqlCommand komm = new MySqlCommand(sqlparancs, databaseConnection))
                                         {
-                                            string a1 = Program.Subs(hibasszamlaid.ToString() + " " + ew.Message + ew.StackTrace, 255);
+                                            string hibaszoveg = Program.Subs(hibasszamlaid.ToString() + " " + ew.Message + ew.StackTrace, 255);
 
-                                            komm.Parameters.AddWithValue("@ntakhiba", a1);
-                                            if (a1 != ntakviheti)
+                                            komm.Parameters.AddWithValue("@ntakhiba", hibaszoveg);
+                                            if (hibaszoveg != taroltntakhiba)
                                             {
                                                 komm.ExecuteNonQuery();
                                             }
@@ -1420,9 +1420,9 @@ namespace FruitSync
 
                                         using (MySqlCommand komm = new MySqlCommand(sqlparancs, databaseConnection))
                                         {
-                                            string a1 = Program.Subs(hibasszamlaid.ToString() + " " + ex.Message + ex.StackTrace, 255);
+                                            string hibaszoveg = Program.Subs(hibasszamlaid.ToString() + " " + ex.Message + ex.StackTrace, 255);
 
-                                            komm.Parameters.AddWithValue("@ntakhiba", a1);
+                                            komm.Parameters.AddWithValue("@ntakhiba", hibaszoveg);
                                             komm.ExecuteNonQuery();
                                         }
 
@@ -1493,9 +1493,9 @@ namespace FruitSync
 
                 // The text is re-read as bytes in code page 1252 and decoded as UTF-8. On any
                 // failure the input is returned unchanged.
-                Encoding encUtf8 = Encoding.GetEncoding(1252); // 20200219
-                byte[] utf16Bytes = encUtf8.GetBytes(utf16String);
-                utf16String = Encoding.UTF8.GetString(utf16Bytes);
+                Encoding enc1252 = Encoding.GetEncoding(1252); // 20200219
+                byte[] bajtok = enc1252.GetBytes(utf16String);
+                utf16String = Encoding.UTF8.GetString(bajtok);
                 return utf16String;
 
             }
