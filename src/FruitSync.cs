@@ -181,8 +181,8 @@ namespace FruitSync
                 }
                 EventLog.WriteEntry(str);
 
-                Int64 hiba = 0;
-                string vaneh = "";
+                Int64 errorlogid = 0;
+                string dbnev = "";
                 string query = "";
                 string debug = "";
 
@@ -191,7 +191,7 @@ namespace FruitSync
                 {
                     RegistryKey rkey2 = rkey.OpenSubKey("CydaRel", true);
                     rkey2 = rkey2.OpenSubKey("FruitServer", true);
-                    vaneh = (string)rkey2.GetValue("DBname");
+                    dbnev = (string)rkey2.GetValue("DBname");
                     try
                     {
                         debug = (string)rkey2.GetValue("debug");
@@ -205,7 +205,7 @@ namespace FruitSync
                 {
 
                 }
-                if (vaneh == "") return;
+                if (dbnev == "") return;
                 using (MySqlConnection con2 = new MySqlConnection(myConnectionString))
                 {
                     
@@ -219,7 +219,7 @@ namespace FruitSync
 
 
 
-                    query = "use " + vaneh;
+                    query = "use " + dbnev;
                     using (MySqlCommand myCommand20 = new MySqlCommand(query, con2))
                     {
 
@@ -230,11 +230,11 @@ namespace FruitSync
                     using (MySqlCommand myCommand = new MySqlCommand(query, con2))
                     {
 
-                        hiba = Convert.ToInt64(myCommand.ExecuteScalar());
+                        errorlogid = Convert.ToInt64(myCommand.ExecuteScalar());
                     }
-                    hiba++;
+                    errorlogid++;
 
-                    query = "INSERT INTO errorlog (errorlog, szoveg, ido, gepid) VALUES ('" + hiba + "', @szoveg, now(), '1')";
+                    query = "INSERT INTO errorlog (errorlog, szoveg, ido, gepid) VALUES ('" + errorlogid + "', @szoveg, now(), '1')";
                     using (MySqlCommand cmd = new MySqlCommand(query, con2))
                     {
                         cmd.Parameters.AddWithValue("@szoveg", str);
