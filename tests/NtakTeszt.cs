@@ -152,7 +152,8 @@ namespace FruitSync.Tests
                 f.StubSite(Kulcs);
                 f.Beallit(Kulcs);
                 f.Start();
-                f.Var(() => f.Ertek("SELECT nktakrsz FROM rendeles_szamlak WHERE szamlakid = 1") is string, 100, "the ticket was not reported");
+                f.Var(() => f.Ertek("SELECT nktakrsz FROM rendeles_szamlak WHERE szamlakid = 1") is string
+                    && !(f.Ertek("SELECT ntakproba FROM rendeles_szamlak WHERE szamlakid = 2") is DBNull), 100, "the tickets were not sent");
 
                 var m = Regex.Match(f.StubKimenet, "^NTAK transaction accepted (\\S+) (.*)$", RegexOptions.Multiline);
                 Assert.Equal(m.Groups[1].Value, f.Ertek("SELECT nktakrsz FROM rendeles_szamlak WHERE szamlakid = 1"));
