@@ -50,6 +50,7 @@ namespace FruitSync.Tests
             var p = Futtatas.Inditas("mono", "\"" + Path.Combine(Futtatas.Bin("stubs/InstallHost"), "InstallHost.exe") + "\" \"" + Path.Combine(f.AppDir, "FruitSync.exe")
                 + "\" /EDITC1=ujetterem /EDITC2=fruit_7 /EDITC3=45 /EDITC4=" + etterem + " /CHECKBOXC1=1 /CHECKBOXC2=0", f.Dir, f.Kornyezet(), kimenet);
             Assert.True(p.WaitForExit(60000));
+            p.WaitForExit(); // after a timed wait, this one waits for the redirected output to be read to its end
             return kimenet.ToString();
         }
     }
