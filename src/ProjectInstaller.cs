@@ -87,10 +87,7 @@ namespace FruitSync
                 try { Ido = int.Parse(Idotav); } catch { }
                 // The stored values are blanked before the API call, so if the request throws,
                 // Login, DBname, Etterem and Apikey stay empty instead of keeping older values.
-                RegistryKey key = Registry.LocalMachine.OpenSubKey("Software", true);
-                key.CreateSubKey("FruitSync").Close();
-                key.Close();
-                key = Registry.LocalMachine.OpenSubKey("Software\\FruitSync", true);
+                RegistryKey key = Registry.LocalMachine.CreateSubKey("Software\\FruitSync");
                 key.SetValue("Login", "");
                 key.SetValue("DBname", "");
                 key.SetValue("Etterem", "");
@@ -105,10 +102,7 @@ namespace FruitSync
                     // The whole response body is stored as the API key.
                     ApiKey = wb.UploadString(url, data);
                 }
-                key = Registry.LocalMachine.OpenSubKey("Software", true);
-                key.CreateSubKey("FruitSync").Close();
-                key.Close();
-                key = Registry.LocalMachine.OpenSubKey("Software\\FruitSync", true);
+                key = Registry.LocalMachine.CreateSubKey("Software\\FruitSync");
                 key.SetValue("Login", Login);
                 key.SetValue("DBname", DBname);
                 key.SetValue("Ido", Ido.ToString());
